@@ -40,7 +40,7 @@ internal sealed class PrivilegedGoogleDriveRootIndexer
                 current,
                 true,
                 drive,
-                (int)FileSearchQuerySource.GoogleDriveFolder,
+                PrivilegedRecordFactory.DriveLocalMirrorSource,
                 root);
             if (dir is not null)
             {
@@ -70,7 +70,7 @@ internal sealed class PrivilegedGoogleDriveRootIndexer
                     file,
                     false,
                     drive,
-                    (int)FileSearchQuerySource.GoogleDriveFolder,
+                    PrivilegedRecordFactory.DriveLocalMirrorSource,
                     root);
                 if (record is not null)
                 {

@@ -35,7 +35,7 @@ internal sealed class PrivilegedPathDeltaWatcher : IDisposable
 
         // Outside Google Drive, a non-recursive watcher on each drive root catches new top-level
         // folders so they get their own recursive watchers.
-        if (source != (int)FileSearchQuerySource.GoogleDriveFolder && HasWatchers)
+        if (source != PrivilegedRecordFactory.DriveLocalMirrorSource && HasWatchers)
         {
             foreach (var driveRoot in normalizedRoots
                 .Select(GetDriveRoot)
@@ -375,7 +375,7 @@ internal sealed class PrivilegedPathDeltaWatcher : IDisposable
     /// </summary>
     private string GetScope(string path)
     {
-        if (source == (int)FileSearchQuerySource.GoogleDriveFolder)
+        if (source == PrivilegedRecordFactory.DriveLocalMirrorSource)
         {
             lock (watchersLock)
             {

@@ -137,7 +137,7 @@ namespace Thyme.FileSearch.Service
                     case FileSearchPipeCommand.EnumerateVolume:
                         HandleEnumerateVolume(pipe, request);
                         break;
-                    case FileSearchPipeCommand.Cancel:
+                    case FileSearchPipeCommand.CancelEnumeration:
                         HandleCancel(pipe, request);
                         break;
                     case FileSearchPipeCommand.SubscribeUsnDeltas:

@@ -106,7 +106,7 @@ internal sealed class UsnChangeSet
             {
                 yield return new JournalDeltaDto
                 {
-                    Kind = JournalDeltaKind.Removed,
+                    Kind = JournalDeltaKind.Delete,
                     RecordId = PrivilegedRecordFactory.CreateRecordId(path)
                 };
                 continue;
@@ -115,7 +115,7 @@ internal sealed class UsnChangeSet
             var record = PrivilegedRecordFactory.CreateRecord(path, isFolder, drive);
             if (record is not null)
             {
-                yield return new JournalDeltaDto { Kind = JournalDeltaKind.Upserted, Record = record };
+                yield return new JournalDeltaDto { Kind = JournalDeltaKind.Upsert, Record = record };
             }
         }
     }
