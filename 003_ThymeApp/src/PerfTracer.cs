@@ -65,7 +65,7 @@ namespace ThymeApp
             // are recording spans.
             if (Verbose && ms >= SlowThresholdMs)
             {
-                Log.ToFile($"[PERF SLOW] {name}: {ms:F1}ms", toServer: false);
+                Log.ToFile($"[PERF SLOW] {name}: {ms:F1}ms");
             }
         }
 

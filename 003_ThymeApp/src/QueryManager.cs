@@ -201,7 +201,7 @@ namespace ThymeApp
 			{
 				HistoryItem historyItem = queriesHistory[queriesHistoryCurrentPosition];
 				historyItem.query.SaveHistory = false;
-				Thyme.Instance.SetSearch(historyItem.query, isFromBackNavigation: true);
+				Thyme.Instance.SetSearch(historyItem.query);
 			}
 		}
 	}

@@ -171,6 +171,22 @@ namespace ThymeApp
             return color * (1.0f / divideValue);
         }
 
+        /// <summary>
+        /// Copy with the same r, g and b and the given alpha.
+        /// </summary>
+        public ThemeColor WithAlpha(byte alpha)
+        {
+            return new ThemeColor(alpha, r, g, b);
+        }
+
+        /// <summary>
+        /// True when all four channels are 0, the value of a colour that was never set.
+        /// </summary>
+        public bool IsTransparentBlack()
+        {
+            return a == 0 && r == 0 && g == 0 && b == 0;
+        }
+
         public SolidColorBrush Brush()
         {
             // The brush is built on the first call and then reused. Because this is a struct, only

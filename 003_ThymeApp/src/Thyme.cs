@@ -9,7 +9,6 @@ using System.Windows.Input;
 using Google;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Util.Store;
-using Google.GData.Contacts;
 using Newtonsoft.Json;
 using Squirrel;
 using System.Windows.Threading;
@@ -630,14 +629,15 @@ namespace ThymeApp
                 }
                 else
                 {
-                    bool skipSpaceAtTheEnd = false;
+                    bool putSpaceAtEnd = false;
                     if(!query.ForceAvoidSpaceAtTheEnd)
                     {
                         // A trailing space is kept only when no hint is shown;
                         // ForceAvoidSpaceAtTheEnd forces it to be skipped either way.
-                        skipSpaceAtTheEnd = UI.CurrentHint == null;
+                        putSpaceAtEnd = UI.CurrentHint == null;
                     }
-                    UI.MoveCaretToEnd(useStrictMinimum: false, skipSpaceAtTheEnd: skipSpaceAtTheEnd);
+                    // The hint is not completed, so the text set here stays as given.
+                    UI.MoveCaretToEnd(autocompleteHint: false, putSpaceAtEnd: putSpaceAtEnd);
                 }
                 UI.IgnoreInputChange = false;
             }
@@ -676,7 +676,7 @@ namespace ThymeApp
             // branch below is skipped too because of the else.
             if(combination == Prefs.MagnifyCombination)
             {
-                if(UI.State == ThymeApp.UI.ThymeUI.UIState.ShortcutMode)
+                if(UI.State == ThymeApp.UI.ThymeUI.UIState.Normal)
                 {
                     if(UI.MagnificationUI.IsMagnificationActive)
                     {

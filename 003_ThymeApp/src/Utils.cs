@@ -4,7 +4,6 @@ using System.Windows;
 using System.Linq;
 using System.IO;
 using Microsoft.Win32;
-using Syroot.Windows.IO;
 
 namespace ThymeApp
 {
