@@ -63,7 +63,7 @@ namespace ThymeApp
 
         public void Save()
         {
-            Thyme.Saving.SavePref(reaction.Prefs);
+            Thyme.Saves.SavePref(reaction.Prefs);
         }
 
         private void ClearButton_Click(object sender, RoutedEventArgs e)

@@ -2,10 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using Google.Contacts;
-using Google.GData.Contacts;
-using Google.GData.Extensions;
-
 namespace ThymeApp
 {
 	/// <summary>

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using static ThymeApp.Localization;
 using Newtonsoft.Json;
-using Thyme;
+using static ThymeApp.Thyme;
 
 namespace ThymeApp
 {
@@ -199,17 +198,17 @@ namespace ThymeApp
         /// </summary>
         public override void LoadData(SaveFile sf)
         {
-            SnippetPairs = sf.Read<List<SnippetPair>>("snippetData", new List<SnippetPair>());
-            SnippetPrefixKeyword = sf.Read<string>("snippetPrefixKeyword", "");
-            PasteSnippetWhenSelected = sf.Read<bool>("pasteSnippetWhenSelected", true);
+            SnippetPairs = SaveFile.Read(sf, "snippetData", new List<SnippetPair>());
+            SnippetPrefixKeyword = SaveFile.Read(sf, "snippetPrefixKeyword", "");
+            PasteSnippetWhenSelected = SaveFile.Read(sf, "pasteSnippetWhenSelected", true);
         }
 
         public override SaveFile SaveData()
         {
             SaveFile sf = new SaveFile();
-            sf.Write("snippetData", SnippetPairs);
-            sf.Write("snippetPrefixKeyword", SnippetPrefixKeyword);
-            sf.Write("pasteSnippetWhenSelected", PasteSnippetWhenSelected);
+            SaveFile.Write(sf, "snippetData", SnippetPairs);
+            SaveFile.Write(sf, "snippetPrefixKeyword", SnippetPrefixKeyword);
+            SaveFile.Write(sf, "pasteSnippetWhenSelected", PasteSnippetWhenSelected);
             return sf;
         }
     }

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using static ThymeApp.Localization;
 using Newtonsoft.Json;
 
 namespace ThymeApp

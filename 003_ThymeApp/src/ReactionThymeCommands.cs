@@ -20,13 +20,13 @@ namespace ThymeApp {
 
         public override void UpdateTriggers() {
             var ts = new RTrigger[] {
-                new RTrigger("Quit", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.Quit),
-                new RTrigger("Settings", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.ControlPanel),
-                new RTrigger("Control panel", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.ControlPanel),
-                new RTrigger("Tweak", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.ControlPanel),
-                new RTrigger("Update", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.Update),
-                new RTrigger("Check for updates", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.Update),
-                new RTrigger("Thyme", RTrigger.KeyType.InputMatchesKey, RPriority.High, (uint) ThymeCommandsReactionType.Thyme)
+                new RTrigger("Quit", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.Quit),
+                new RTrigger("Settings", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.ControlPanel),
+                new RTrigger("Control panel", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.ControlPanel),
+                new RTrigger("Tweak", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.ControlPanel),
+                new RTrigger("Update", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.Update),
+                new RTrigger("Check for updates", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.Update),
+                new RTrigger("Thyme", RTrigger.KeyType.InputMatchesKey, RPriority.High, (int) ThymeCommandsReactionType.Thyme)
             };
             SetTriggers(ts);
         }

@@ -177,9 +177,9 @@ namespace ThymeApp {
           
         case "timer": {
             // Get default timer from preferences
-            var defaultTimeSpan = Thyme.Prefs.DefaultTimerDuration;
-            // Reads the global default from Thyme.Prefs, not this reaction's ReactionTimerPrefs.
-            // Days in the TimeSpan are dropped.
+            var defaultTimeSpan = ((ReactionTimerPrefs)Prefs).DefaultTimerDuration;
+            // Reads this reaction's ReactionTimerPrefs, which its control panel edits. Days in the
+            // TimeSpan are dropped.
             timerData.Duration = new TimerDuration((int)defaultTimeSpan.Hours, (int)defaultTimeSpan.Minutes, (int)defaultTimeSpan.Seconds);
             timerData.TimerLabel = "Select to start the timer!";
             var reply = new RReply($"Set a new timer: {FormatTimeSpan(timerData.Duration)}", timerData.TimerLabel, ReactionIcon, RPriority.Normal, timerData.Duration, this, RAction.Select);

@@ -3,6 +3,7 @@ using System.Windows;
 using System;
 using ThymeApp.UI;
 using System.Windows.Data;
+using System.Linq;
 
 namespace ThymeApp {
 
@@ -18,7 +19,7 @@ namespace ThymeApp {
             InitializeComponent();
 
             // Load default timer duration from Prefs
-            Thyme.Prefs.DefaultTimerDuration = Thyme.Prefs.DefaultTimerDuration; // Load saved preference
+            ((ReactionTimerPrefs)reactionTimer.Prefs).DefaultTimerDuration = ((ReactionTimerPrefs)reactionTimer.Prefs).DefaultTimerDuration; // Load saved preference
 
             // Set the initial state of the toggle switch based on the reaction's active state
             TimerEnabledSwitch.IsChecked = reactionTimer.IsActive;
@@ -34,7 +35,7 @@ namespace ThymeApp {
             TimeSpanToStringConverter converter = new TimeSpanToStringConverter();
             // Reset shows the stored default and leaves it unchanged. Only the Apply button writes
             // it back.
-            string? originalTime = converter.Convert(Thyme.Prefs.DefaultTimerDuration, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture) as string;
+            string? originalTime = converter.Convert(((ReactionTimerPrefs)reactionTimer.Prefs).DefaultTimerDuration, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture) as string;
             // Convert returns an empty string, not null, for a non-TimeSpan value, so "00:05:00"
             // is used only if the cast to string fails.
             DefaultTimerDurationTextField.Text = (originalTime != null) ? originalTime : "00:05:00";
@@ -102,7 +103,7 @@ namespace ThymeApp {
             TimeSpan? newTime = converter.ConvertBack(DefaultTimerDurationTextField.Text, typeof(TimeSpan), null, System.Globalization.CultureInfo.CurrentCulture) as TimeSpan?;
 
             if (newTime != null) {
-                Thyme.Prefs.DefaultTimerDuration = (TimeSpan)newTime; // Save new duration
+                ((ReactionTimerPrefs)reactionTimer.Prefs).DefaultTimerDuration = (TimeSpan)newTime; // Save new duration
                 Console.WriteLine($"ReactionTimerCP.ApplyDefaultTimerButton_Click: Default timer duration updated to: {newTime}");
             }
         }
@@ -192,7 +193,7 @@ namespace ThymeApp {
             Console.WriteLine("ConvertBack: Returning default duration");
             // Empty, whitespace or unparseable input returns the stored duration, so Apply writes
             // back the same value and nothing changes.
-            return Thyme.Prefs.DefaultTimerDuration; // Fallback to current value
+            return ((ReactionTimerPrefs)Thyme.Reactions.OfType<ReactionTimer>().First().Prefs).DefaultTimerDuration; // Fallback to current value
         }
     }
 }

@@ -208,6 +208,15 @@ namespace ThymeApp
             ReactionContacts contactsReaction = new ReactionContacts();
             reactions.Add(contactsReaction);
 
+            ReactionTimer timerReaction = new ReactionTimer();
+            reactions.Add(timerReaction);
+
+            ReactionLoremIpsum loremIpsumReaction = new ReactionLoremIpsum();
+            reactions.Add(loremIpsumReaction);
+
+            ReactionPasswordGenerator passwordGeneratorReaction = new ReactionPasswordGenerator();
+            reactions.Add(passwordGeneratorReaction);
+
             return reactions;
         }
 

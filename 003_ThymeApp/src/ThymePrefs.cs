@@ -172,6 +172,22 @@ namespace ThymeApp
             }
         }
 
+        private bool _useExactMatchOnly;
+        /// <summary>
+        /// Turns off the fuzzy matching of the settings search.
+        /// </summary>
+        public bool UseExactMatchOnly
+        {
+            get { return _useExactMatchOnly; }
+            set
+            {
+                if (value == _useExactMatchOnly)
+                    return;
+                _useExactMatchOnly = value;
+                ApplyPref(nameof(UseExactMatchOnly));
+            }
+        }
+
 
 
         private bool _resetThymeOnNextStart;
@@ -225,6 +241,7 @@ namespace ThymeApp
             OpenThymeAtStartup = SaveFile.Read(sf, nameof(OpenThymeAtStartup), true);
             ActivateUsagePrioritySystem = SaveFile.Read(sf, nameof(ActivateUsagePrioritySystem), true);
             ShowThymeIconOnSearchBox = SaveFile.Read(sf, nameof(ShowThymeIconOnSearchBox), true);
+            UseExactMatchOnly = SaveFile.Read(sf, nameof(UseExactMatchOnly), false);
             ResetThymeOnNextStart = SaveFile.Read(sf, nameof(ResetThymeOnNextStart), false);
             CurrentThymeVersion = SaveFile.Read(sf, nameof(CurrentThymeVersion), "None");
         }
@@ -246,6 +263,7 @@ namespace ThymeApp
             SaveFile.Write(sf, nameof(OpenThymeAtStartup), OpenThymeAtStartup);
             SaveFile.Write(sf, nameof(ActivateUsagePrioritySystem), ActivateUsagePrioritySystem);
             SaveFile.Write(sf, nameof(ShowThymeIconOnSearchBox), ShowThymeIconOnSearchBox);
+            SaveFile.Write(sf, nameof(UseExactMatchOnly), UseExactMatchOnly);
             SaveFile.Write(sf, nameof(ResetThymeOnNextStart), ResetThymeOnNextStart);
             SaveFile.Write(sf, nameof(CurrentThymeVersion), CurrentThymeVersion);
             return sf;

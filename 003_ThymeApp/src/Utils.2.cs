@@ -40,6 +40,11 @@ namespace ThymeApp
         [DllImport("wininet.dll")]
         private static extern bool InternetGetConnectedState(out int description, int reservedValue);
 
+        /// <summary>
+        /// One client for the whole app, as HttpClient is meant to be reused.
+        /// </summary>
+        public static readonly System.Net.Http.HttpClient Http = new System.Net.Http.HttpClient();
+
 
         /// <summary>
         /// Strips the PEM-style armour lines so only the base64 body remains. The licence markers
@@ -505,7 +510,8 @@ namespace ThymeApp
             {
                 // Errors are logged and swallowed, so callers never learn whether the launch
                 // failed.
-                Process.Start(URL); 
+                // Shell execution lets URLs, folders and documents open in their default app.
+                Process.Start(new ProcessStartInfo(URL) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -784,8 +790,8 @@ namespace ThymeApp
 
         public static string GetExecutablePath()
         {
-            // CodeBase is a file URI, so it is converted to a local path.
-            return new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            // The .exe that started the process, not the assembly's .dll.
+            return Environment.ProcessPath;
         }
 
         /// <summary>
@@ -1331,6 +1337,30 @@ namespace ThymeApp
         {
             return p.Split('"')[1];
         }
+        /// <summary>
+        /// Lowercase letters always, plus the chosen classes; each class appears at least once when
+        /// the length allows. Characters come from the cryptographic RandomNumberGenerator.
+        /// </summary>
+        public static string GeneratePassword(bool upper, bool numbers, bool symbols, int length)
+        {
+            List<string> classes = new List<string> { "abcdefghijklmnopqrstuvwxyz" };
+            if (upper) classes.Add("ABCDEFGHIJKLMNOPQRSTUVWXYZ");
+            if (numbers) classes.Add("0123456789");
+            if (symbols) classes.Add("!@#$%^&*()-_=+[]{};:,.<>?/~");
+            string all = string.Concat(classes);
+
+            char[] password = new char[Math.Max(length, 0)];
+            for (int i = 0; i < password.Length; i++)
+            {
+                // The first positions take one character of each class, the others any character.
+                string pool = i < classes.Count ? classes[i] : all;
+                password[i] = pool[RandomNumberGenerator.GetInt32(pool.Length)];
+            }
+            // Shuffled so those guaranteed characters are not always at the start.
+            RandomNumberGenerator.Shuffle(password.AsSpan());
+            return new string(password);
+        }
+
         #region Keys / ModifierKeys
         /// <summary>
         /// Folds left and right variants into one flag each. Keys that are not modifiers add

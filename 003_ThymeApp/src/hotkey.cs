@@ -222,6 +222,7 @@ namespace ThymeApp
     [Serializable()]
     public abstract class IObservableItem
     {
+        [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged(string propertyName)
         {

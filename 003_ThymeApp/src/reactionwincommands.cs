@@ -355,21 +355,29 @@ namespace ThymeApp
 
 
                     case WinCommandsReactionType.ShutDown:
+                        if (!ConfirmPowerCommand(reply))
+                            return false;
                         Shutdown();
                         break;
 
 
                     case WinCommandsReactionType.Reboot:
+                        if (!ConfirmPowerCommand(reply))
+                            return false;
                         Reboot();
                         break;
 
 
                     case WinCommandsReactionType.Sleep:
+                        if (!ConfirmPowerCommand(reply))
+                            return false;
                         SleepMode();
                         break;
 
 
                     case WinCommandsReactionType.Hibernate:
+                        if (!ConfirmPowerCommand(reply))
+                            return false;
                         Hibernate();
                         break;
 
@@ -441,7 +449,18 @@ namespace ThymeApp
 
         protected override RPrefsBase CreatePrefs()
         {
-            return null;
+            return new ReactionWinCommandsPrefs();
+        }
+
+        /// <summary>
+        /// With ConfirmPowerCommands set, asks before shutting down, rebooting, sleeping or
+        /// hibernating; true means the command goes ahead.
+        /// </summary>
+        private bool ConfirmPowerCommand(RReply reply)
+        {
+            if (!((ReactionWinCommandsPrefs)Prefs).ConfirmPowerCommands)
+                return true;
+            return UI.MessageDialog.Show(reply.title + " now?", "Thyme", UI.MessageDialogButtons.YesNo, UI.MessageDialogImage.Question) == UI.MessageDialogResult.Yes;
         }
 
 

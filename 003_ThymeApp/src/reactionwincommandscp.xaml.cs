@@ -13,7 +13,8 @@ namespace ThymeApp
         }
 
         /// <summary>
-        /// This reaction has no settings, so the panel is an empty grid and Save does nothing.
+        /// The reaction's one setting, ConfirmPowerCommands, has no control here, so the panel is an
+        /// empty grid and Save does nothing.
         /// </summary>
         public UserControl GetCPInterface()
         {

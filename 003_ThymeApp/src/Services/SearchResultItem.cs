@@ -26,7 +26,27 @@ namespace ThymeApp.Services
         /// <summary>
         /// Browser bookmark
         /// </summary>
-        Bookmark
+        Bookmark,
+
+        /// <summary>
+        /// Control panel page (a tab or a reaction's page)
+        /// </summary>
+        Page,
+
+        /// <summary>
+        /// Section of a control panel page
+        /// </summary>
+        Section,
+
+        /// <summary>
+        /// One setting on a page
+        /// </summary>
+        Setting,
+
+        /// <summary>
+        /// Any other control (buttons, lists)
+        /// </summary>
+        Other
     }
 
     /// <summary>
@@ -68,6 +88,11 @@ namespace ThymeApp.Services
         /// Icon to display (optional, can be null)
         /// </summary>
         public BitmapImage Icon { get; set; }
+
+        /// <summary>
+        /// Name of the local image the icon was loaded from (optional, can be null)
+        /// </summary>
+        public string IconPath { get; set; }
 
         /// <summary>
         /// Relevance score for sorting (higher = more relevant)

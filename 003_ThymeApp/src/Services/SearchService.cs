@@ -647,7 +647,7 @@ namespace ThymeApp.Services
         /// minimum. Any result above 2 means only "more than 2". Characters are compared by ordinal
         /// and case-sensitively. For example, "timer" vs "timre" gives 2.
         /// </summary>
-        private int CalculateLevenshteinDistance(string source, string target)
+        internal static int CalculateLevenshteinDistance(string source, string target)
         {
             if (string.IsNullOrEmpty(source))
             {
@@ -755,7 +755,8 @@ namespace ThymeApp.Services
                 Type = finalCategory,
                 NavigationTarget = navigationTarget,
                 HighlightTarget = highlightTarget,
-                Icon = LoadIcon(iconName)
+                Icon = LoadIcon(iconName),
+                IconPath = iconName
             };
         }
 

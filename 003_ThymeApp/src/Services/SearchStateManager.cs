@@ -104,4 +104,15 @@ namespace ThymeApp.Services
             _isSearchMode = isSearchMode;
         }
     }
+
+    /// <summary>
+    /// What a change of the search text leads to; see SearchStateManager.DetermineTransition.
+    /// </summary>
+    public enum SearchModeTransition
+    {
+        EnterSearchMode,
+        ExitSearchMode,
+        UpdateSearchResults,
+        FilterNavigation
+    }
 }

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using ThymeApp.UI;
 
-namespace ThymeApp.UI
+namespace ThymeApp
 {
     public partial class ReactionContactsCP : UserControl, IRControlPanel
     {
