@@ -1,0 +1,33 @@
+using ThymeApp;
+using Xunit;
+
+namespace Thyme.Tests;
+
+public class ReactionSupportTests
+{
+    [Fact]
+    public void GeneratePasswordHasTheLengthAndOnlyTheChosenClasses()
+    {
+        string all = Utils.GeneratePassword(true, true, true, 12);
+        Assert.Equal(12, all.Length);
+        Assert.True(all.Any(char.IsLower) && all.Any(char.IsUpper) && all.Any(char.IsDigit) && all.Any(c => !char.IsLetterOrDigit(c)));
+
+        Assert.All(Utils.GeneratePassword(false, false, false, 64), c => Assert.True(char.IsLower(c)));
+        Assert.All(Utils.GeneratePassword(true, true, false, 64), c => Assert.True(char.IsLetterOrDigit(c)));
+        Assert.Equal(2, Utils.GeneratePassword(true, true, true, 2).Length);
+    }
+
+    [Fact]
+    public void SaveFileReadsBackWhatWasWrittenAndGivesTheDefaultOtherwise()
+    {
+        var sf = new SaveFile();
+        SaveFile.Write(sf, "DefaultTimerDuration", TimeSpan.FromMinutes(90));
+        SaveFile.Write(sf, "pasteSnippetWhenSelected", false);
+
+        Assert.Equal(TimeSpan.FromMinutes(90), SaveFile.Read(sf, "DefaultTimerDuration", TimeSpan.FromMinutes(5)));
+        Assert.False(SaveFile.Read(sf, "pasteSnippetWhenSelected", true));
+        Assert.Equal("none", SaveFile.Read(sf, "pasteSnippetWhenSelected", "none"));
+        Assert.Equal(64, SaveFile.Read(sf, "DefaultPasswordLength", 64));
+        Assert.Equal(64, SaveFile.Read(null, "DefaultPasswordLength", 64));
+    }
+}
