@@ -1,4 +1,3 @@
-using DowUtils;
 using Welnofen;
 using Microsoft.Win32;
 using System;
