@@ -91,8 +91,13 @@ namespace ThymeApp
         {
             if (!(node is JObject folder))
                 return;
-            if ((string)folder["type"] == "url" && !string.IsNullOrEmpty((string)folder["url"]))
-                result.Add(new BrowserBookmark { Title = (string)folder["name"] ?? "", Url = (string)folder["url"], Browser = browser });
+            string url = (string)folder["url"];
+            if ((string)folder["type"] == "url" && !string.IsNullOrEmpty(url))
+            {
+                string name = (string)folder["name"];
+                // An untitled bookmark shows its address.
+                result.Add(new BrowserBookmark { Title = string.IsNullOrEmpty(name) ? url : name, Url = url, Browser = browser });
+            }
             if (folder["children"] is JArray children)
             {
                 foreach (JToken child in children)

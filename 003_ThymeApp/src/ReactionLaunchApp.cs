@@ -47,11 +47,11 @@ namespace ThymeApp
                 .Where(m => m.rank >= 0)
                 .OrderBy(m => m.rank)
                 .ThenBy(m => m.app.name, StringComparer.InvariantCultureIgnoreCase);
-            foreach (var (app, rank) in matches)
+            foreach (var (app, _) in matches)
             {
                 if (targetList.IsFull)
                     break;
-                targetList.Add(new RReply(app.name, app.path, GetIcon(app) ?? ReactionIcon, activeTrigger.priority, app, this));
+                targetList.Add(new RReply(app.name, app.path, GetIcon(app), activeTrigger.priority, app, this));
             }
         }
 
@@ -70,9 +70,10 @@ namespace ThymeApp
         }
 
         /// <summary>
-        /// A desktop program's icon is read from its file on first display, on the UI thread.
+        /// A desktop program's icon is read from its file on first display, on the UI thread; a
+        /// program without one keeps the reaction's icon.
         /// </summary>
-        private static System.Windows.Media.ImageSource GetIcon(InstalledApp app)
+        private System.Windows.Media.ImageSource GetIcon(InstalledApp app)
         {
             if (app.icon == null && app is WinApp)
             {
@@ -84,8 +85,9 @@ namespace ThymeApp
                 {
                     Log.Exception(e, "No icon for " + app.path);
                 }
+                app.icon ??= ReactionIcon;
             }
-            return app.icon;
+            return app.icon ?? ReactionIcon;
         }
 
         public override bool Select(RReply reply)
