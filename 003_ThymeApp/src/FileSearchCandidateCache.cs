@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using FileSearchReal;
 
 namespace ThymeApp
 {
@@ -291,7 +290,7 @@ namespace ThymeApp
             }
             if (!IsContainsKind(nextTerm) || !IsContainsKind(prevTerm))
             {
-                // Name and path field terms, plus Any and Phrase terms, are contains-matches;
+                // Name and path field terms, plus Text and Phrase terms, are contains-matches;
                 // other fields may not keep the prefix superset property.
                 return false; // only contains-style terms have the superset property
             }
@@ -304,7 +303,7 @@ namespace ThymeApp
 
         private static bool IsContainsKind(FileSearchTerm term)
         {
-            if (term.Kind == FileSearchTermKind.Any || term.Kind == FileSearchTermKind.Phrase)
+            if (term.Kind == FileSearchTermKind.Text || term.Kind == FileSearchTermKind.Phrase)
             {
                 return true;
             }

@@ -771,7 +771,7 @@ VALUES (@id, @full_path, @display_name, @parent_path, @extension, @normalized_na
             // read, and their ParentPath and NormalizedPath left null, so the stored id,
             // parent_path and normalized_path columns are ignored for these sources. Changing
             // CreateStableLocalId changes the ids of every loaded local row.
-            bool compactLocalIdentity = source == FileSearchSource.LocalHardDrive ||
+            bool compactLocalIdentity = source == FileSearchSource.LocalFixed ||
                                         source == FileSearchSource.LocalRemovable ||
                                         source == FileSearchSource.DriveLocalMirror;
             return new FileSearchRecord

@@ -252,10 +252,10 @@ namespace ThymeApp
 
         private void OnRenamed(object sender, System.IO.RenamedEventArgs e)
         {
-            // The record key is "local|" plus the lower-cased full path, so a rename removes the
-            // old key before the new path is indexed.
+            // Records are keyed by the stable id of their full path, so a rename removes the old
+            // key before the new path is indexed.
             if (ShouldIndex(e.OldFullPath))
-                delete?.Invoke($"local|{e.OldFullPath.ToLowerInvariant()}");
+                delete?.Invoke(FileSearchUtilities.CreateStableLocalId(e.OldFullPath));
 
             // RenamedEventArgs derives from FileSystemEventArgs, so FullPath here is the new name.
             OnCreatedOrChanged(sender, e);
@@ -264,7 +264,7 @@ namespace ThymeApp
         private void OnDeleted(object sender, System.IO.FileSystemEventArgs e)
         {
             if (ShouldIndex(e.FullPath))
-                delete?.Invoke($"local|{e.FullPath.ToLowerInvariant()}");
+                delete?.Invoke(FileSearchUtilities.CreateStableLocalId(e.FullPath));
         }
 
         private bool ShouldIndex(string path)

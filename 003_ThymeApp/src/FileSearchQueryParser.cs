@@ -11,6 +11,11 @@ namespace ThymeApp
         public FileSearchIntent Intent { get; set; }
         public bool FolderOnly { get; set; }
         public bool FileOnly { get; set; }
+        /// <summary>
+        /// Set by the caller from FileSearchQuery.SearchWholeWords: text terms then match whole
+        /// words of the name only.
+        /// </summary>
+        public bool WholeWords { get; set; }
         public string ExtensionFilter { get; set; }
         public string PathFilter { get; set; }
         public string NameFilter { get; set; }

@@ -145,6 +145,7 @@ namespace ThymeApp
                 Log.Warning("[FileSearch] Query parse failed for '" + query.Text + "': " + ex.Message);
                 return new List<FileSearchResult>();
             }
+            parsed.WholeWords = query.SearchWholeWords;
             // The live overlay runs before the final filters. Records replaced or added live are
             // held to the same type, term, extension, path and ignore rules as indexed ones.
             FileSearchSnapshot snapshot = this.index.Snapshot;
@@ -1323,6 +1324,12 @@ namespace ThymeApp
             {
                 return GetNormalizedPath(record).Contains(value);
             }
+            // Whole-word text terms match the name or one of its tokens entirely, never a part of
+            // them or the path; a value of several words needs each word whole.
+            if (parsed.WholeWords && term.Kind == FileSearchTermKind.Text)
+            {
+                return name == value || ("|" + tokens + "|").Contains("|" + value + "|") || TermTokensMatch(record, term, parsed);
+            }
             if (term.Field == "name")
             {
                 return name.Contains(value) || tokens.Contains(value) || TermTokensMatch(record, term, parsed);
@@ -1942,13 +1949,13 @@ namespace ThymeApp
                 return;
             }
 
-            if (delta.Kind == global::Thyme.FileSearch.Contracts.JournalDeltaKind.Remove)
+            if (delta.Kind == global::Thyme.FileSearch.Contracts.JournalDeltaKind.Delete)
             {
                 this.ApplyLiveDelete(delta.RecordId);
                 return;
             }
 
-            // Remove deltas carry only the Id. Every other kind is converted to a full record and
+            // Delete deltas carry only the Id. Every other kind is converted to a full record and
             // queued as an upsert.
             FileSearchRecord record = PrivilegedFileSearchClient.ToRecord(delta.Record);
             ReclassifyDriveFolderShortcutIfNeeded(record);

@@ -364,6 +364,15 @@ namespace ThymeApp
         }
 
         /// <summary>
+        /// Publishes the account stored in the preferences into the state, keeping the rest of
+        /// the state as it is.
+        /// </summary>
+        public static void UpdateStoredAccountInfo(bool hasStoredAccount, string storedAccountName)
+        {
+            RefreshState(null, hasStoredAccount, storedAccountName ?? "");
+        }
+
+        /// <summary>
         /// Clears all authentication state and services.
         /// </summary>
         public static void ClearState()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using Google.Apis.Drive.v3.Data;
 
 namespace ThymeApp
 {

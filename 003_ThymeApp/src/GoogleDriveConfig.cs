@@ -137,6 +137,27 @@ namespace ThymeApp
 
         #endregion
 
+        #region Logging
+
+        /// <summary>
+        /// Step-by-step trace of the Drive code; calls are compiled only in debug builds.
+        /// </summary>
+        [System.Diagnostics.Conditional("DEBUG")]
+        public static void LogDebug(string message)
+        {
+            Log.Info("[GoogleDrive] " + message);
+        }
+
+        /// <summary>
+        /// Logs how long a Drive operation took.
+        /// </summary>
+        public static void LogPerformance(string operation, TimeSpan elapsed)
+        {
+            Log.Info($"[GoogleDrive] {operation} took {elapsed.TotalMilliseconds:F1}ms");
+        }
+
+        #endregion
+
         #region Configuration Validation
 
         /// <summary>

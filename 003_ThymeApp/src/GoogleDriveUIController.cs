@@ -132,7 +132,7 @@ namespace ThymeApp
                 try
                 {
                     // First synchronize preferences with the new state
-                    GoogleDrivePreferenceManager.SynchronizeWithAuthenticationState(_preferences, forceSync: true);
+                    GoogleDrivePreferenceManager.SynchronizeWithAuthenticationState(_preferences, save: true);
 
                     // Then update UI based on the new state
                     RefreshAllUI();
@@ -221,7 +221,7 @@ namespace ThymeApp
                 try
                 {
                     // Clear preferences
-                    GoogleDrivePreferenceManager.ClearAccountPreferences(_preferences, withLog: true);
+                    GoogleDrivePreferenceManager.ClearAccountPreferences(_preferences, save: true);
 
                     // Update UI to show disconnected state
                     HandleDisconnectSuccessUI();

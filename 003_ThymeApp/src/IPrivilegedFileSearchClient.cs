@@ -62,5 +62,19 @@ namespace ThymeApp
             Action<JournalDeltaDto> deltaCallback,
             CancellationToken token,
             IEnumerable<string> ignoredPaths = null);
+        /// <summary>
+        /// Replays the volume's change journal from the checkpoint, passing each change to apply.
+        /// On success next holds the position to resume from; on failure reason holds the helper's
+        /// error code (a "journal_" code means the checkpoint can no longer be used).
+        /// </summary>
+        bool TryReadJournalChanges(
+            DriveInfo drive,
+            bool includeRemovable,
+            FileSearchJournalCheckpoint checkpoint,
+            Action<JournalDeltaDto> apply,
+            CancellationToken token,
+            IEnumerable<string> ignoredPaths,
+            out FileSearchJournalCheckpoint next,
+            out string reason);
     }
 }

@@ -458,6 +458,84 @@ namespace ThymeApp
             }
         }
 
+        public bool TryReadJournalChanges(
+            DriveInfo drive,
+            bool includeRemovable,
+            FileSearchJournalCheckpoint checkpoint,
+            Action<JournalDeltaDto> apply,
+            CancellationToken token,
+            IEnumerable<string> ignoredPaths,
+            out FileSearchJournalCheckpoint next,
+            out string reason)
+        {
+            next = checkpoint;
+            reason = null;
+            if (drive == null)
+            {
+                reason = "invalid_volume";
+                return false;
+            }
+
+            try
+            {
+                FileSearchPipeRequest request = new FileSearchPipeRequest
+                {
+                    Command = FileSearchPipeCommand.ReadJournalChanges,
+                    ReadJournalChanges = new ReadJournalChangesRequest
+                    {
+                        VolumeRoot = drive.Name,
+                        IncludeRemovable = includeRemovable,
+                        JournalId = checkpoint.JournalId,
+                        StartUsn = checkpoint.NextUsn,
+                        IgnoredPaths = FileSearchIgnoredPathSet.NormalizePaths(ignoredPaths)
+                    }
+                };
+
+                using (NamedPipeClientStream pipe = Connect())
+                {
+                    FileSearchPipeSerializer.WriteMessage(pipe, request);
+                    FileSearchPipeResponse response;
+                    do
+                    {
+                        token.ThrowIfCancellationRequested();
+                        response = FileSearchPipeSerializer.ReadMessage<FileSearchPipeResponse>(pipe);
+                        if (response == null || !response.Success)
+                        {
+                            reason = response?.ErrorCode ?? "helper_unavailable";
+                            return false;
+                        }
+
+                        if (response.Deltas != null && apply != null)
+                        {
+                            foreach (JournalDeltaDto delta in response.Deltas)
+                            {
+                                apply(delta);
+                            }
+                        }
+                    }
+                    while (!response.Completed);
+
+                    // The final reply carries the position after the last change read.
+                    if (response.Journal == null)
+                    {
+                        reason = "journal_read_failed";
+                        return false;
+                    }
+
+                    next = new FileSearchJournalCheckpoint { JournalId = response.Journal.JournalId, NextUsn = response.Journal.NextUsn };
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Connection failures give a reason without the "journal_" prefix, so the caller
+                // keeps the checkpoint for a later attempt.
+                Log.Warning("[FileSearch] Privileged journal read unavailable for " + drive.Name + ": " + ex.Message);
+                reason = ex is OperationCanceledException ? "cancelled" : "helper_unavailable";
+                return false;
+            }
+        }
+
         private FileSearchPipeResponse SendSingleResponseRequest(FileSearchPipeRequest request)
         {
             using (NamedPipeClientStream pipe = Connect())
