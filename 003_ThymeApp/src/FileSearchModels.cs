@@ -31,6 +31,38 @@ namespace ThymeApp
         }
     }
 
+    /// <summary>
+    /// A query whose first word is Keyword searches only under CustomPath.
+    /// </summary>
+    [Serializable]
+    public class CustomPathData : IObservableItem
+    {
+        private string keyword;
+        private string customPath;
+
+        public string Keyword
+        {
+            get => keyword;
+            set { if (keyword != value) { keyword = value; OnPropertyChanged(nameof(Keyword)); } }
+        }
+
+        public string CustomPath
+        {
+            get => customPath;
+            set { if (customPath != value) { customPath = value; OnPropertyChanged(nameof(CustomPath)); } }
+        }
+
+        public CustomPathData()
+        {
+        }
+
+        public CustomPathData(string keyword, string customPath)
+        {
+            this.keyword = keyword;
+            this.customPath = customPath;
+        }
+    }
+
     public class FileSearchResult
     {
         public string FullPath { get; set; }

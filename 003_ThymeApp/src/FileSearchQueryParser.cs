@@ -80,7 +80,14 @@ namespace ThymeApp
 
                 var term = ParseTerm(token, op);
                 ApplyFieldShortcut(parsed, term);
-                // Field terms other than name and path are kept only as filters set by
+                // folder: and file: only narrow the item type, so their word stays a plain text
+                // term: "folder:docs" searches folders for "docs".
+                if (term.Kind == FileSearchTermKind.Field && (term.Field == "folder" || term.Field == "file") && term.NormalizedValue.Length > 0)
+                {
+                    term.Kind = FileSearchTermKind.Text;
+                    term.Field = null;
+                }
+                // Other field terms than name and path are kept only as filters set by
                 // ApplyFieldShortcut and are not added as scored terms. A field term whose value
                 // is quoted, a pattern or a wildcard has a different kind and is always kept.
                 if (term.Kind != FileSearchTermKind.Field || IsSearchableField(term.Field))

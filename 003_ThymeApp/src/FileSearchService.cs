@@ -46,12 +46,20 @@ namespace ThymeApp
         private string statusMessage = "Ready";
 
         private FileSearchService()
+            : this(new FileSearchIndexStore(), new PrivilegedFileSearchClient())
         {
-            this.store = new FileSearchIndexStore();
+        }
+
+        /// <summary>
+        /// Tests build a service on their own store and helper client.
+        /// </summary>
+        internal FileSearchService(FileSearchIndexStore store, IPrivilegedFileSearchClient privilegedClient)
+        {
+            this.store = store;
             this.index = new FileSearchIndex();
             this.parser = new FileSearchQueryParser();
             this.ranker = new FileSearchRanker();
-            this.privilegedClient = new PrivilegedFileSearchClient();
+            this.privilegedClient = privilegedClient;
             GoogleDriveAuthenticationService.StateChanged += this.OnGoogleDriveAuthenticationStateChanged;
             this.isHydrating = true;
             this.statusMessage = "Loading file search index";
@@ -138,7 +146,9 @@ namespace ThymeApp
             ParsedFileSearchQuery parsed;
             try
             {
-                parsed = this.parser.Parse(query.Text, query.FoldersOnly);
+                // A custom path keyword only picks the folder, so the words after it are parsed.
+                CustomPathData customPath = FindCustomPathScope(query);
+                parsed = this.parser.Parse(customPath == null ? query.Text : query.Text.Substring(customPath.Keyword.Length), query.FoldersOnly);
             }
             catch (Exception ex)
             {
@@ -267,6 +277,7 @@ namespace ThymeApp
                 var fixedScopeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var removableScopeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var driveLocalMirrorScopeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var driveRootScopeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int completedFixedScopes = 0;
                 int completedRemovableScopes = 0;
 
@@ -335,6 +346,9 @@ namespace ThymeApp
                         return;
                     }
 
+                    // A root whose scan is skipped keeps its previous records when the other roots
+                    // are pruned below.
+                    driveRootScopeIds.Add(PrivilegedFileSearchClient.NormalizeDriveRoot(driveRoot));
                     foreach (FileSearchRecordChunk chunk in this.EnumerateGoogleDriveRootChunksViaService(
                         driveRoot,
                         token,
@@ -363,7 +377,7 @@ namespace ThymeApp
                 // pruned to nothing.
                 if (driveLocalMirrorScopeIds.Count > 0)
                 {
-                    this.PruneSourceScopes(FileSearchSource.DriveLocalMirror, driveLocalMirrorScopeIds);
+                    this.PruneSourceScopes(FileSearchSource.DriveLocalMirror, driveLocalMirrorScopeIds.Union(driveRootScopeIds));
                 }
 
                 if (token.IsCancellationRequested)
@@ -650,7 +664,7 @@ namespace ThymeApp
         /// <summary>
         /// Streams one Google Drive root through the helper service.
         /// </summary>
-        private IEnumerable<FileSearchRecordChunk> EnumerateGoogleDriveRootChunksViaService(string driveRoot, CancellationToken token, global::Thyme.FileSearch.Contracts.FileSearchIgnoredPathSet ignoredPathSet)
+        internal IEnumerable<FileSearchRecordChunk> EnumerateGoogleDriveRootChunksViaService(string driveRoot, CancellationToken token, global::Thyme.FileSearch.Contracts.FileSearchIgnoredPathSet ignoredPathSet)
         {
             if (string.IsNullOrWhiteSpace(driveRoot))
             {
@@ -673,18 +687,68 @@ namespace ThymeApp
                 this.UpdateSourceStatus,
                 token,
                 ignoredPathSet?.NormalizedPaths);
-            foreach (FileSearchRecordChunk chunk in serviceChunks)
+            string scopeId = null;
+            using (IEnumerator<FileSearchRecordChunk> enumerator = serviceChunks.GetEnumerator())
             {
-                if (token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
-                    break;
-                }
+                    FileSearchRecordChunk chunk;
+                    try
+                    {
+                        if (!enumerator.MoveNext())
+                        {
+                            break;
+                        }
+                        chunk = enumerator.Current;
+                        scopeId = chunk?.ScopeId ?? scopeId;
+                    }
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
+                    {
+                        // An unreachable or failing helper skips this root only: its staged
+                        // records are dropped, its previous index is kept, and the rebuild goes
+                        // on with the next root.
+                        Log.Warning("[FileSearch] Google Drive scan of " + driveRoot + " failed: " + ex.Message);
+                        this.AbortDriveRootReplacement(scopeId);
+                        this.SetSourceStatus(new FileSearchSourceStatus
+                        {
+                            Name = driveRoot,
+                            Capability = FileSearchCapability.FileSystemWatcher,
+                            IsIndexing = false,
+                            Message = "Helper service unavailable; Google Drive folder skipped"
+                        });
+                        yield break;
+                    }
 
-                FilterIgnoredChunkRecords(chunk, ignoredPathSet);
-                // Folder shortcuts are reclassified before the chunk is committed, so the stored
-                // ItemType already says Folder.
-                ReclassifyDriveFolderShortcutsInChunk(chunk);
-                yield return chunk;
+                    FilterIgnoredChunkRecords(chunk, ignoredPathSet);
+                    // Folder shortcuts are reclassified before the chunk is committed, so the
+                    // stored ItemType already says Folder.
+                    ReclassifyDriveFolderShortcutsInChunk(chunk);
+                    yield return chunk;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops the staged records of a Drive root whose scan broke off; nothing is staged until
+        /// its first chunk arrived.
+        /// </summary>
+        private void AbortDriveRootReplacement(string scopeId)
+        {
+            if (scopeId == null)
+            {
+                return;
+            }
+
+            string scopeKey = ((int)FileSearchSource.DriveLocalMirror).ToString() + "|" + scopeId;
+            bool wasActive;
+            lock (this.activeScopeReplacements)
+            {
+                wasActive = this.activeScopeReplacements.Remove(scopeKey);
+            }
+
+            if (wasActive)
+            {
+                this.store.AbortScopeReplace(FileSearchSource.DriveLocalMirror, scopeId);
             }
         }
 
@@ -1460,11 +1524,23 @@ namespace ThymeApp
 
         private static bool MatchesCustomPathScope(FileSearchRecord record, FileSearchQuery query)
         {
-            // Null custom paths or empty query text means no scope applies, and every record
-            // passes.
+            // With no keyword at the start of the query text, no scope applies and every record
+            // passes. Otherwise a record passes only if its full path starts with that custom
+            // path.
+            CustomPathData path = FindCustomPathScope(query);
+            return path == null || (record.FullPath ?? string.Empty).StartsWith(path.CustomPath, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The first entry whose keyword is the first word of the query text decides the scope.
+        /// Later entries are not consulted, even if they would also match.
+        /// </summary>
+        private static CustomPathData FindCustomPathScope(FileSearchQuery query)
+        {
+            // Null custom paths or empty query text means no scope applies.
             if (query.CustomPaths == null || string.IsNullOrEmpty(query.Text))
             {
-                return true;
+                return null;
             }
 
             foreach (CustomPathData path in query.CustomPaths)
@@ -1474,16 +1550,14 @@ namespace ThymeApp
                     continue;
                 }
 
-                // The first keyword that prefixes the query text decides the scope. Later entries
-                // are not consulted, even if they would also match. A record then passes only if
-                // its full path starts with that custom path.
-                if (query.Text.StartsWith(path.Keyword, StringComparison.OrdinalIgnoreCase))
+                if (query.Text.StartsWith(path.Keyword, StringComparison.OrdinalIgnoreCase) &&
+                    (query.Text.Length == path.Keyword.Length || char.IsWhiteSpace(query.Text[path.Keyword.Length])))
                 {
-                    return (record.FullPath ?? string.Empty).StartsWith(path.CustomPath, StringComparison.OrdinalIgnoreCase);
+                    return path;
                 }
             }
 
-            return true;
+            return null;
         }
 
         private static bool IsIgnoredFilesystemRecord(

@@ -199,6 +199,9 @@ namespace ThymeApp
                 }
             };
 
+            // The helper stamps every record with the normalised root, and the store stages rows
+            // under their own scope, so the chunks carry the same form.
+            string scopeId = NormalizeDriveRoot(rootPath);
             int count = 0;
             using (NamedPipeClientStream pipe = Connect())
             {
@@ -234,7 +237,7 @@ namespace ThymeApp
                         {
                             Source = FileSearchSource.DriveLocalMirror,
                             Capability = FileSearchCapability.FileSystemWatcher,
-                            ScopeId = rootPath,
+                            ScopeId = scopeId,
                             Name = rootPath,
                             Records = response.Records.Select(ToRecord).Where(r => r != null).ToList(),
                             Completed = false,
@@ -248,7 +251,7 @@ namespace ThymeApp
                 {
                     Source = FileSearchSource.DriveLocalMirror,
                     Capability = FileSearchCapability.FileSystemWatcher,
-                    ScopeId = rootPath,
+                    ScopeId = scopeId,
                     Name = rootPath,
                     Completed = true,
                     CompletedUtc = DateTime.UtcNow
@@ -588,6 +591,26 @@ namespace ThymeApp
             catch
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// The helper's form of a Drive root: the full path without a trailing separator, except
+        /// a drive root ("G:\"), which keeps it. A path that cannot be resolved is only trimmed.
+        /// </summary>
+        public static string NormalizeDriveRoot(string rootPath)
+        {
+            try
+            {
+                string full = Path.GetFullPath(rootPath.Trim());
+                string driveRoot = Path.GetPathRoot(full);
+                return string.Equals(full, driveRoot, StringComparison.OrdinalIgnoreCase)
+                    ? driveRoot
+                    : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            }
+            catch
+            {
+                return rootPath?.Trim();
             }
         }
 
