@@ -199,6 +199,9 @@ namespace ThymeApp
                 }
             };
 
+            // The helper stamps every record with the normalised root, and the store stages rows
+            // under their own scope, so the chunks carry the same form.
+            string scopeId = NormalizeDriveRoot(rootPath);
             int count = 0;
             using (NamedPipeClientStream pipe = Connect())
             {
@@ -234,7 +237,7 @@ namespace ThymeApp
                         {
                             Source = FileSearchSource.DriveLocalMirror,
                             Capability = FileSearchCapability.FileSystemWatcher,
-                            ScopeId = rootPath,
+                            ScopeId = scopeId,
                             Name = rootPath,
                             Records = response.Records.Select(ToRecord).Where(r => r != null).ToList(),
                             Completed = false,
@@ -248,7 +251,7 @@ namespace ThymeApp
                 {
                     Source = FileSearchSource.DriveLocalMirror,
                     Capability = FileSearchCapability.FileSystemWatcher,
-                    ScopeId = rootPath,
+                    ScopeId = scopeId,
                     Name = rootPath,
                     Completed = true,
                     CompletedUtc = DateTime.UtcNow
@@ -458,6 +461,84 @@ namespace ThymeApp
             }
         }
 
+        public bool TryReadJournalChanges(
+            DriveInfo drive,
+            bool includeRemovable,
+            FileSearchJournalCheckpoint checkpoint,
+            Action<JournalDeltaDto> apply,
+            CancellationToken token,
+            IEnumerable<string> ignoredPaths,
+            out FileSearchJournalCheckpoint next,
+            out string reason)
+        {
+            next = checkpoint;
+            reason = null;
+            if (drive == null)
+            {
+                reason = "invalid_volume";
+                return false;
+            }
+
+            try
+            {
+                FileSearchPipeRequest request = new FileSearchPipeRequest
+                {
+                    Command = FileSearchPipeCommand.ReadJournalChanges,
+                    ReadJournalChanges = new ReadJournalChangesRequest
+                    {
+                        VolumeRoot = drive.Name,
+                        IncludeRemovable = includeRemovable,
+                        JournalId = checkpoint.JournalId,
+                        StartUsn = checkpoint.NextUsn,
+                        IgnoredPaths = FileSearchIgnoredPathSet.NormalizePaths(ignoredPaths)
+                    }
+                };
+
+                using (NamedPipeClientStream pipe = Connect())
+                {
+                    FileSearchPipeSerializer.WriteMessage(pipe, request);
+                    FileSearchPipeResponse response;
+                    do
+                    {
+                        token.ThrowIfCancellationRequested();
+                        response = FileSearchPipeSerializer.ReadMessage<FileSearchPipeResponse>(pipe);
+                        if (response == null || !response.Success)
+                        {
+                            reason = response?.ErrorCode ?? "helper_unavailable";
+                            return false;
+                        }
+
+                        if (response.Deltas != null && apply != null)
+                        {
+                            foreach (JournalDeltaDto delta in response.Deltas)
+                            {
+                                apply(delta);
+                            }
+                        }
+                    }
+                    while (!response.Completed);
+
+                    // The final reply carries the position after the last change read.
+                    if (response.Journal == null)
+                    {
+                        reason = "journal_read_failed";
+                        return false;
+                    }
+
+                    next = new FileSearchJournalCheckpoint { JournalId = response.Journal.JournalId, NextUsn = response.Journal.NextUsn };
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Connection failures give a reason without the "journal_" prefix, so the caller
+                // keeps the checkpoint for a later attempt.
+                Log.Warning("[FileSearch] Privileged journal read unavailable for " + drive.Name + ": " + ex.Message);
+                reason = ex is OperationCanceledException ? "cancelled" : "helper_unavailable";
+                return false;
+            }
+        }
+
         private FileSearchPipeResponse SendSingleResponseRequest(FileSearchPipeRequest request)
         {
             using (NamedPipeClientStream pipe = Connect())
@@ -510,6 +591,26 @@ namespace ThymeApp
             catch
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// The helper's form of a Drive root: the full path without a trailing separator, except
+        /// a drive root ("G:\"), which keeps it. A path that cannot be resolved is only trimmed.
+        /// </summary>
+        public static string NormalizeDriveRoot(string rootPath)
+        {
+            try
+            {
+                string full = Path.GetFullPath(rootPath.Trim());
+                string driveRoot = Path.GetPathRoot(full);
+                return string.Equals(full, driveRoot, StringComparison.OrdinalIgnoreCase)
+                    ? driveRoot
+                    : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            }
+            catch
+            {
+                return rootPath?.Trim();
             }
         }
 
