@@ -52,15 +52,32 @@ namespace ThymeApp.UI
 		}
 
 		/// <summary>
-		/// The icon is read here, when the reply is shown.
+		/// An icon set after the reply is shown (file icons come from a background thread) reaches
+		/// the row through RReply.IconChanged.
 		/// </summary>
 		public void SetReply(RReply reply)
 		{
+			if (CurrentReply != null)
+			{
+				CurrentReply.IconChanged -= OnReplyIconChanged;
+			}
 			CurrentReply = reply;
+			reply.IconChanged += OnReplyIconChanged;
 			titleText.Text = reply.title;
 			subtextText.Text = reply.subText;
 			iconImage.Source = reply.icon;
 			Refresh();
+		}
+
+		private void OnReplyIconChanged(RReply reply)
+		{
+			Dispatcher.BeginInvoke((Action)(() =>
+			{
+				if (CurrentReply == reply)
+				{
+					iconImage.Source = reply.icon;
+				}
+			}));
 		}
 
 		/// <summary>
