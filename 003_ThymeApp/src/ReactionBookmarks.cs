@@ -166,11 +166,7 @@ namespace ThymeApp
 
         public override List<RFocusFunction> Focus(RReply reply)
         {
-            string url = reply.payload as string;
-            List<RFocusFunction> functions = new List<RFocusFunction>();
-            functions.Add(new RFocusFunction("Open", new EventDelegate(nameof(Utils.OpenURL), typeof(Utils), new object[] { url })));
-            functions.Add(new RFocusFunction("Copy URL", new EventDelegate(nameof(Utils.CopyToClipboard), typeof(Utils), new object[] { url })));
-            return functions;
+            return ReactionOpenURL.UrlFunctions(reply.payload as string);
         }
 
         protected override IRControlPanel CreateControlPanel()

@@ -82,7 +82,14 @@ namespace ThymeApp
 
         public override List<RFocusFunction> Focus(RReply reply)
         {
-            string url = reply.payload as string;
+            return UrlFunctions(reply.payload as string);
+        }
+
+        /// <summary>
+        /// Open and copy, for every reply whose payload is a URL (bookmarks too).
+        /// </summary>
+        internal static List<RFocusFunction> UrlFunctions(string url)
+        {
             List<RFocusFunction> functions = new List<RFocusFunction>();
             functions.Add(new RFocusFunction("Open", new EventDelegate(nameof(Utils.OpenURL), typeof(Utils), new object[] { url })));
             functions.Add(new RFocusFunction("Copy URL", new EventDelegate(nameof(Utils.CopyToClipboard), typeof(Utils), new object[] { url })));
