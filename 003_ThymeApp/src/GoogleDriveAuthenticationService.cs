@@ -705,6 +705,21 @@ namespace ThymeApp
                         await dataStore.StoreAsync<TokenResponse>(actualEmail, tokenResponse);
                         await dataStore.DeleteAsync<TokenResponse>(tempAccountId);
                         Log.Info($"[GoogleDrive] Moved credential from temp ID to actual email: {actualEmail}");
+
+                        // The kept service gets a credential built on the email key, as the restore
+                        // path does, so its refreshes write the email's token file.
+                        var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+                        {
+                            ClientSecrets = new ClientSecrets { ClientId = ClientId, ClientSecret = ClientSecret },
+                            Scopes = DriveScopes,
+                            DataStore = dataStore
+                        });
+                        driveService.Dispose();
+                        driveService = new DriveService(new BaseClientService.Initializer()
+                        {
+                            HttpClientInitializer = new UserCredential(flow, actualEmail, tokenResponse),
+                            ApplicationName = "Thyme"
+                        });
                     }
 
                     // Store in multi-account collections using the actual email
@@ -1152,7 +1167,7 @@ namespace ThymeApp
         /// Scans the FileDataStore directory for stored token files and extracts the account keys.
         /// </summary>
         /// <returns>List of discovered account keys based on token file names.</returns>
-        private static List<string> DiscoverAccountsFromFileDataStore()
+        internal static List<string> DiscoverAccountsFromFileDataStore()
         {
             var discovered = new List<string>();
             try
@@ -1166,10 +1181,10 @@ namespace ThymeApp
                 // Token files are stored with the TokenResponse prefix followed by the store key.
                 const string tokenPrefix = "Google.Apis.Auth.OAuth2.Responses.TokenResponse-";
 
-                // Only top-level files are searched, and the search matches the prefix
-                // case-insensitively on Windows. The ordinal StartsWith below drops any file whose
-                // case differs.
-                string[] candidateFiles = Directory.GetFiles(GoogleDrivePath, tokenPrefix + "*.json", SearchOption.TopDirectoryOnly);
+                // FileDataStore writes its token files without an extension. Only top-level files
+                // are searched, and the search matches the prefix case-insensitively on Windows.
+                // The ordinal StartsWith below drops any file whose case differs.
+                string[] candidateFiles = Directory.GetFiles(GoogleDrivePath, tokenPrefix + "*", SearchOption.TopDirectoryOnly);
                 Log.Info($"[GoogleDrive] DiscoverAccountsFromFileDataStore: found {candidateFiles.Length} token file(s)");
 
                 foreach (var filePath in candidateFiles)
@@ -1260,7 +1275,7 @@ namespace ThymeApp
 
         /// <summary>
         /// Performs comprehensive startup authentication restoration for all stored Google Drive accounts.
-        /// This method should be called early in the Thyme startup process, before FileExplorer initialization.
+        /// Thyme.InitReactions starts it once Thyme.Reactions is set, because it reads the FileExplorer preferences.
         /// </summary>
         /// <returns>Task that completes when startup authentication restoration is done</returns>
         public static async Task PerformStartupAuthenticationAsync()

@@ -367,9 +367,9 @@ namespace ThymeApp
             var state = GoogleDriveAuthenticationService.CurrentState;
             Log.Info($"[GoogleDrive] Updating connection status - State: {state}");
 
-            // Connected needs both a live sign-in and a stored account; being signed in without a
-            // stored account still shows the sign-in button.
-            if (state.IsAuthenticated && state.HasStoredAccount)
+            // Connected follows the signed-in accounts alone; the stored-account fields of the
+            // state are reset by every argument-less RefreshState.
+            if (state.IsAuthenticated)
             {
                 SetConnectedState();
             }
@@ -389,8 +389,7 @@ namespace ThymeApp
             var state = GoogleDriveAuthenticationService.CurrentState;
             Log.Info($"[GoogleDrive] Updating account display - Authenticated: {state.IsAuthenticated}, Account: '{state.AuthenticatedAccount}'");
 
-            // The account panel only needs a sign-in and a name, so it can be visible while the
-            // status shows "Not connected".
+            // The account panel needs a sign-in and a name.
             if (state.IsAuthenticated && !string.IsNullOrEmpty(state.AuthenticatedAccount))
             {
                 ShowAccountPanel(state.AuthenticatedAccount);

@@ -216,8 +216,10 @@ namespace ThymeApp
         public override void Stop()
         {
             FileDialogTracker.Stop();
-            // Shutting the Google Drive side down flushes its pending account saves.
+            // Shutting the Google Drive side down flushes the pending account saves of the
+            // service and of the preference manager.
             GoogleDriveAuthenticationService.Shutdown();
+            GoogleDrivePreferenceManager.Shutdown();
             saveService.FlushAll();
         }
         #endregion

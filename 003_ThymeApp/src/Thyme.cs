@@ -164,6 +164,11 @@ namespace ThymeApp
 
             Reactions = initializedReactions.AsReadOnly();
 
+            // The Drive restore reads the file explorer's prefs, so it starts once Reactions is set;
+            // it runs in the background and its failures are only logged.
+            System.Threading.Tasks.Task.Run(GoogleDriveAuthenticationService.PerformStartupAuthenticationAsync)
+                .ContinueWith(t => Log.Exception(t.Exception, "[GoogleDrive] Startup authentication failed"), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+
             UpdateReactionsActivation();
         }
 
