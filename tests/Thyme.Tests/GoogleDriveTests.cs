@@ -3,6 +3,10 @@ using Google.Apis.Util.Store;
 using ThymeApp;
 using Xunit;
 
+// The Drive path test sets process-wide environment variables that the file search tests would
+// otherwise read in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Thyme.Tests;
 
 public class GoogleDriveTests
