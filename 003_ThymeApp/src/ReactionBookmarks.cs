@@ -48,7 +48,7 @@ namespace ThymeApp
 
         public override void UpdateTriggers()
         {
-            SetTriggers(new RTrigger());
+            SetTriggers(new RTrigger("", RTrigger.KeyType.Any, RPriority.Low));
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace ThymeApp
 {
@@ -53,7 +54,8 @@ namespace ThymeApp
         /// </summary>
         internal static string Calculate(ExpressionEvaluator evaluator, string input, IReadOnlyDictionary<string, double> currencyPerEur)
         {
-            if (string.IsNullOrWhiteSpace(input) || evaluator.IsJustANumber(input.Trim()))
+            // Without a digit there is nothing to calculate: "e" or "pi" alone are the start of a name.
+            if (string.IsNullOrWhiteSpace(input) || !input.Any(char.IsDigit) || evaluator.IsJustANumber(input.Trim()))
                 return null;
             if (UnitConverter.TryConvert(input, evaluator, currencyPerEur, out double value, out string unit))
             {

@@ -46,7 +46,14 @@ namespace ThymeApp
             {
                 DateTime now = DateTime.Now;
                 List<ReactionClipboardHistoryItem> items = new List<ReactionClipboardHistoryItem>();
-                if (Clipboard.ContainsImage())
+                // Text first: a copy that also carries a picture (spreadsheet cells) is kept as text.
+                if (Clipboard.ContainsText())
+                {
+                    string text = Clipboard.GetText();
+                    if (!string.IsNullOrWhiteSpace(text))
+                        items.Add(ReactionClipboardHistoryItem.FromText(text, now));
+                }
+                else if (Clipboard.ContainsImage())
                 {
                     // An image copied from a file also names it.
                     string source = Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList().Cast<string>().FirstOrDefault() : null;
@@ -58,12 +65,6 @@ namespace ThymeApp
                 {
                     foreach (string path in Clipboard.GetFileDropList())
                         items.Add(ReactionClipboardHistoryItem.FromFile(path, now));
-                }
-                else if (Clipboard.ContainsText())
-                {
-                    string text = Clipboard.GetText();
-                    if (!string.IsNullOrWhiteSpace(text))
-                        items.Add(ReactionClipboardHistoryItem.FromText(text, now));
                 }
                 if (items.Count == 0)
                     return;
