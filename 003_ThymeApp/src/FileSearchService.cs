@@ -1525,10 +1525,20 @@ namespace ThymeApp
         private static bool MatchesCustomPathScope(FileSearchRecord record, FileSearchQuery query)
         {
             // With no keyword at the start of the query text, no scope applies and every record
-            // passes. Otherwise a record passes only if its full path starts with that custom
-            // path.
+            // passes. Otherwise a record passes only if it lies in that custom path.
             CustomPathData path = FindCustomPathScope(query);
-            return path == null || (record.FullPath ?? string.Empty).StartsWith(path.CustomPath, StringComparison.OrdinalIgnoreCase);
+            if (path == null)
+            {
+                return true;
+            }
+
+            // The folder itself or what lies below it; a sibling that only shares the name's start
+            // ("Docs2" for "Docs") is outside.
+            string fullPath = record.FullPath ?? string.Empty;
+            string folder = path.CustomPath.TrimEnd('\\', '/');
+            return fullPath.Equals(folder, StringComparison.OrdinalIgnoreCase) ||
+                   fullPath.StartsWith(folder + "\\", StringComparison.OrdinalIgnoreCase) ||
+                   fullPath.StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

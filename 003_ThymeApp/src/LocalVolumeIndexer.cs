@@ -62,11 +62,39 @@ namespace ThymeApp
 
                 if (privilegedClient != null && privilegedClient.CanEnumerate(drive, includeRemovableDrives))
                 {
-                    foreach (FileSearchRecordChunk chunk in privilegedClient.EnumerateVolumeChunks(drive, includeRemovableDrives, statusCallback, token, ignoredPaths))
+                    bool completed = false;
+                    using (IEnumerator<FileSearchRecordChunk> chunks = privilegedClient.EnumerateVolumeChunks(drive, includeRemovableDrives, statusCallback, token, ignoredPaths).GetEnumerator())
                     {
-                        yield return chunk;
+                        while (true)
+                        {
+                            try
+                            {
+                                if (!chunks.MoveNext())
+                                {
+                                    break;
+                                }
+                            }
+                            catch (Exception ex) when (!(ex is OperationCanceledException))
+                            {
+                                // A helper that fails midway leaves this drive to the walk below,
+                                // whose records complete the same staged scope.
+                                Log.Warning("[FileSearch] Helper enumeration of " + drive.Name + " failed: " + ex.Message);
+                                break;
+                            }
+
+                            FileSearchRecordChunk chunk = chunks.Current;
+                            // The helper lists system and Google Drive folders too; they are kept
+                            // out as the walk keeps them out.
+                            chunk.Records = chunk.Records.Where(r => IsIndexableLocalPath(r.FullPath, drive, googleDriveRoots, ignored)).ToList();
+                            completed = chunk.Completed;
+                            yield return chunk;
+                        }
                     }
-                    continue;
+
+                    if (completed)
+                    {
+                        continue;
+                    }
                 }
 
                 int count = 0;

@@ -168,7 +168,7 @@ namespace ThymeApp
             string parent = reply.payload is string path ? Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar)) : null;
             if (!string.IsNullOrEmpty(parent))
             {
-                Thyme.Instance.SetSearch(new ThymeQuery(WithTrailingSeparator(parent), saveHistory: true));
+                Thyme.Instance.SetSearch(new ThymeQuery(FolderQuery(parent), saveHistory: true));
             }
         }
 
@@ -179,7 +179,7 @@ namespace ThymeApp
         {
             if (reply.payload is string path && Directory.Exists(path))
             {
-                Thyme.Instance.SetSearch(new ThymeQuery(WithTrailingSeparator(path), saveHistory: true));
+                Thyme.Instance.SetSearch(new ThymeQuery(FolderQuery(path), saveHistory: true));
             }
         }
 
@@ -224,9 +224,13 @@ namespace ThymeApp
         }
         #endregion
 
-        private static string WithTrailingSeparator(string folder)
+        /// <summary>
+        /// A path: query for what lies below the folder; the trailing separator keeps the folder
+        /// itself and its name-sharing siblings out.
+        /// </summary>
+        internal static string FolderQuery(string folder)
         {
-            return folder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? folder : folder + Path.DirectorySeparatorChar;
+            return "path:\"" + (folder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? folder : folder + Path.DirectorySeparatorChar) + "\"";
         }
 
         #region Preferences

@@ -58,6 +58,10 @@ public class FileSearchTests : IDisposable
         Assert.Equal(new[] { "docs" }, Names(service, "folder:docs"));
         Assert.DoesNotContain("reporting.txt", Names(service, "report", q => q.SearchWholeWords = true));
         Assert.Equal(new[] { "report draft.txt" }, Names(service, "proj report", q => q.CustomPaths.Add(new CustomPathData("proj", Path.Combine(root, "projects")))));
+        // A custom path takes no sibling that only shares the start of its name ("docs" for "doc").
+        Assert.Empty(Names(service, "doc report", q => q.CustomPaths.Add(new CustomPathData("doc", Path.Combine(root, "doc")))));
+        // Alt+Right into a folder lists what lies below it.
+        Assert.Equal(new[] { "annual report.pdf", "annual-report-2019.pdf", "notes.txt", "old", "report_2023.docx", "reporting.txt" }, Names(service, ReactionFileExplorer.FolderQuery(Path.Combine(root, "docs"))));
 
         // Ignore rules accept drive-letter and UNC paths only, so off Windows none applies.
         string skip = Path.Combine(root, "skip");
