@@ -154,7 +154,7 @@ namespace ThymeApp
                 if (targetList.IsFull)
                     break;
                 if (Utils.StringContains(bookmark.Title, input) || Utils.StringContains(bookmark.Url, input))
-                    targetList.Add(new RReply(bookmark.Title, bookmark.Url, ReactionIcon, activeTrigger.priority, bookmark.Url, this));
+                    targetList.Add(new RReply(bookmark.Title, bookmark.Url, ReactionIcon, activeTrigger.priority, bookmark.Url, this, RAction.Select | RAction.Focus));
             }
         }
 

@@ -43,7 +43,7 @@ namespace ThymeApp
             {
                 // The expression is the subtext, which Magnify gives back; the result is the
                 // payload that Select copies.
-                targetList.Add(new RReply(result, inputString.Trim(), ReactionIcon, activeTrigger.priority, result, this) { regulateWithUsagePriorities = false });
+                targetList.Add(new RReply(result, inputString.Trim(), ReactionIcon, activeTrigger.priority, result, this, RAction.Select | RAction.Focus) { regulateWithUsagePriorities = false });
             }
         }
 

@@ -100,7 +100,7 @@ namespace ThymeApp
                 string title = item.contentType == ClipboardContentType.File ? Path.GetFileName(item.filePath) : item.value.Trim();
                 string subText = (item.isPinned ? "Pinned, copied " : "Copied ") + item.creationDate.ToString("g")
                     + (item.contentType == ClipboardContentType.File ? " - " + item.filePath : "");
-                targetList.Add(new RReply(title, subText, item.contentType == ClipboardContentType.Image ? item.ImageData : ReactionIcon, activeTrigger.priority, item, this)
+                targetList.Add(new RReply(title, subText, item.contentType == ClipboardContentType.Image ? item.ImageData : ReactionIcon, activeTrigger.priority, item, this, RAction.Select | RAction.Focus)
                 {
                     Tag = item,
                     regulateWithUsagePriorities = false

@@ -40,7 +40,7 @@ namespace ThymeApp
                     if (Utils.StringContains(contact.name, input) || contact.emails.Any(e => Utils.StringContains(e, input)))
                     {
                         string address = contact.emails.FirstOrDefault() ?? contact.phones.FirstOrDefault();
-                        targetList.Add(new RReply(contact.name, (address == null ? "" : address + " - ") + account, ReactionIcon, activeTrigger.priority, contact, this));
+                        targetList.Add(new RReply(contact.name, (address == null ? "" : address + " - ") + account, ReactionIcon, activeTrigger.priority, contact, this, RAction.Select | RAction.Focus));
                     }
                 }
             }

@@ -51,7 +51,7 @@ namespace ThymeApp
             {
                 if (targetList.IsFull)
                     break;
-                targetList.Add(new RReply(app.name, app.path, GetIcon(app), activeTrigger.priority, app, this));
+                targetList.Add(new RReply(app.name, app.path, GetIcon(app), activeTrigger.priority, app, this, app is WinApp ? RAction.Select | RAction.Focus : RAction.Select));
             }
         }
 

@@ -44,7 +44,7 @@ namespace ThymeApp
                 if (candidate.Any(char.IsLetter) && Utils.IsValidURL(candidate))
                 {
                     string url = candidate.Contains("://") ? candidate : "http://" + candidate;
-                    targetList.Add(new RReply("Open " + candidate, url, ReactionIcon, activeTrigger.priority, url, this));
+                    targetList.Add(new RReply("Open " + candidate, url, ReactionIcon, activeTrigger.priority, url, this, RAction.Select | RAction.Focus));
                 }
                 return;
             }
@@ -52,7 +52,7 @@ namespace ThymeApp
             var entries = URLPrefs.UserUrlDataList.Where(d => string.Equals(d.Keyword?.Trim(), activeTrigger.key, StringComparison.InvariantCultureIgnoreCase));
             foreach (var (data, url) in ExpandKeywords(entries, inputString))
             {
-                targetList.Add(new RReply(url, "Open " + data.Keyword.Trim(), data.Icon ?? ReactionIcon, activeTrigger.priority, url, this));
+                targetList.Add(new RReply(url, "Open " + data.Keyword.Trim(), data.Icon ?? ReactionIcon, activeTrigger.priority, url, this, RAction.Select | RAction.Focus));
             }
         }
 

@@ -10,7 +10,11 @@ namespace ThymeApp
     /// </summary>
     public class RReply : IComparable<RReply>
     {
-        public const RAction DefaultActions = RAction.Select | RAction.Focus;
+        /// <summary>
+        /// Without forced actions a reply can only be selected; focus functions are offered where
+        /// a reaction forces Focus.
+        /// </summary>
+        public const RAction DefaultActions = RAction.Select;
 
         public string title;
         public string subText;

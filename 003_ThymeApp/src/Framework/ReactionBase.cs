@@ -175,12 +175,14 @@ namespace ThymeApp
         }
 
         /// <summary>
-        /// By default the keywords of this reaction's triggers, so typing their start completes them.
+        /// By default the keywords of this reaction's synchronous triggers, so typing their start
+        /// completes them; a hint is queried as it is typed, and an async keyword such as Kill must
+        /// not start its work on a single letter.
         /// </summary>
         public virtual List<string> GetHints()
         {
             return triggers
-                .Where(t => !string.IsNullOrWhiteSpace(t.key) && t.type != RTrigger.KeyType.Any && t.type != RTrigger.KeyType.InputContainsKey && t.type != RTrigger.KeyType.InputStartsWithKey)
+                .Where(t => !t.isAsync && !string.IsNullOrWhiteSpace(t.key) && t.type != RTrigger.KeyType.Any && t.type != RTrigger.KeyType.InputContainsKey && t.type != RTrigger.KeyType.InputStartsWithKey)
                 .Select(t => t.key)
                 .Distinct()
                 .ToList();
@@ -243,8 +245,9 @@ namespace ThymeApp
         }
 
         /// <summary>
-        /// The triggered triggers of this priority; of a non-zero group only the highest-priority
-        /// triggered one counts.
+        /// The triggered triggers of this priority. Of one group (0 included) only the highest
+        /// priority that is triggered runs, so a lower-priority trigger on the same input does not
+        /// answer again in a later pass; a non-zero group also runs only its first trigger.
         /// </summary>
         private List<RTrigger> GetActiveTriggers(string inputString, RPriority priority)
         {
@@ -254,7 +257,7 @@ namespace ThymeApp
             {
                 if (trigger.priority != priority)
                     continue;
-                if (trigger.group != 0 && triggered.Any(o => o.group == trigger.group && o.priority > trigger.priority))
+                if (triggered.Any(o => o.group == trigger.group && o.priority > trigger.priority))
                     continue;
                 if (trigger.group != 0 && active.Any(o => o.group == trigger.group))
                     continue;
@@ -282,10 +285,14 @@ namespace ThymeApp
                 {
                     CurrentAsyncReplyTasks.Remove(task);
                 }
-                // A newer query has replaced the one this answers.
+                // A newer query has replaced the one this answers; only the spinner is refreshed.
                 if (timestamp == Thyme.Instance.QueriesTimestamp)
                 {
                     ReplyAsyncCompleted?.Invoke(this, asyncReplies);
+                }
+                else
+                {
+                    Thyme.UI?.UpdateLoadingImageVisibility();
                 }
             });
             lock (CurrentAsyncReplyTasks)
