@@ -122,7 +122,7 @@ namespace ThymeApp
         /// </summary>
         public virtual void Query(string inputString, ref SmartList<RReply> targetList, RPriority priority)
         {
-            foreach (RTrigger trigger in GetActiveTriggers(inputString, priority))
+            foreach (RTrigger trigger in GetActiveTriggers(triggers, inputString, priority))
             {
                 if (!trigger.isAsync && !targetList.IsFull)
                 {
@@ -204,7 +204,7 @@ namespace ThymeApp
 
             Query(inputString, ref replies, priority);
 
-            foreach (RTrigger trigger in GetActiveTriggers(inputString, priority).Where(t => t.isAsync))
+            foreach (RTrigger trigger in GetActiveTriggers(triggers, inputString, priority).Where(t => t.isAsync))
             {
                 StartReplyAsync(inputString, trigger);
             }
@@ -249,7 +249,7 @@ namespace ThymeApp
         /// priority that is triggered runs, so a lower-priority trigger on the same input does not
         /// answer again in a later pass; a non-zero group also runs only its first trigger.
         /// </summary>
-        private List<RTrigger> GetActiveTriggers(string inputString, RPriority priority)
+        internal static List<RTrigger> GetActiveTriggers(RTrigger[] triggers, string inputString, RPriority priority)
         {
             List<RTrigger> triggered = triggers.Where(t => t.IsTriggered(inputString)).ToList();
             List<RTrigger> active = new List<RTrigger>();
