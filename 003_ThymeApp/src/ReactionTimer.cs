@@ -270,7 +270,7 @@ namespace ThymeApp {
     /// Accepts H:M:S with 1-2 digit parts, XhYmZs with any parts omitted, or a plain number of
     /// minutes; returns null when none match.
     /// </summary>
-    private TimerDuration ParseTimeString(string timeString) {
+    internal static TimerDuration ParseTimeString(string timeString) {
       timeString = timeString.ToLowerInvariant().Trim();
 
       try {

@@ -30,4 +30,15 @@ public class ReactionSupportTests
         Assert.Equal(64, SaveFile.Read(sf, "DefaultPasswordLength", 64));
         Assert.Equal(64, SaveFile.Read(null, "DefaultPasswordLength", 64));
     }
+
+    [Fact]
+    public void TimerParsesColonAndLetterFormsCarriesOverflowAndCapsAt99Hours()
+    {
+        TimeSpan Parse(string text) => ReactionTimer.ParseTimeString(text)?.ToTimeSpan() ?? TimeSpan.MinValue;
+        Assert.Equal(new TimeSpan(1, 30, 0), Parse("1:30:00"));
+        Assert.Equal(new TimeSpan(1, 30, 0), Parse("1h30m"));
+        Assert.Equal(new TimeSpan(1, 31, 15), Parse("0h90m75s"));
+        Assert.Equal(new TimeSpan(99, 59, 59), Parse("200h"));
+        Assert.Equal(TimeSpan.MinValue, Parse("soon"));
+    }
 }
