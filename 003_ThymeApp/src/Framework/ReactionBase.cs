@@ -285,8 +285,9 @@ namespace ThymeApp
                 {
                     CurrentAsyncReplyTasks.Remove(task);
                 }
-                // A newer query has replaced the one this answers; only the spinner is refreshed.
-                if (timestamp == Thyme.Instance.QueriesTimestamp)
+                // A newer query, or a focus list, has replaced the one this answers; only the
+                // spinner is refreshed.
+                if (timestamp == Thyme.Instance.QueriesTimestamp && !(Thyme.Queries.ScheduledQuery?.IsAFocusQuery ?? false))
                 {
                     ReplyAsyncCompleted?.Invoke(this, asyncReplies);
                 }
