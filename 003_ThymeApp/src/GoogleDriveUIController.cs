@@ -163,6 +163,9 @@ namespace ThymeApp
                 {
                     // Update preferences first
                     GoogleDrivePreferenceManager.HandleAuthenticationSuccess(_preferences, userDisplayName);
+                    // The start-up restore reads the accounts list, so it follows the signed-in accounts.
+                    GoogleDriveAuthenticationService.SynchronizeAccountsList(_preferences);
+                    GoogleDrivePreferenceManager.SavePreferencesImmediate(_preferences);
 
                     // Then update UI to reflect authenticated state
                     HandleAuthenticationSuccessUI(userDisplayName);
@@ -222,6 +225,8 @@ namespace ThymeApp
                 {
                     // Clear preferences
                     GoogleDrivePreferenceManager.ClearAccountPreferences(_preferences, save: true);
+                    GoogleDriveAuthenticationService.SynchronizeAccountsList(_preferences);
+                    GoogleDrivePreferenceManager.SavePreferencesImmediate(_preferences);
 
                     // Update UI to show disconnected state
                     HandleDisconnectSuccessUI();
