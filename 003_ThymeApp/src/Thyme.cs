@@ -690,7 +690,7 @@ namespace ThymeApp
             // branch below is skipped too because of the else.
             if(combination == Prefs.MagnifyCombination)
             {
-                if(UI.State == ThymeApp.UI.ThymeUI.UIState.Normal)
+                if(UI.State != ThymeApp.UI.ThymeUI.UIState.Rename)
                 {
                     if(UI.MagnificationUI.IsMagnificationActive)
                     {

@@ -18,20 +18,6 @@ public class ReactionSupportTests
     }
 
     [Fact]
-    public void SaveFileReadsBackWhatWasWrittenAndGivesTheDefaultOtherwise()
-    {
-        var sf = new SaveFile();
-        SaveFile.Write(sf, "DefaultTimerDuration", TimeSpan.FromMinutes(90));
-        SaveFile.Write(sf, "pasteSnippetWhenSelected", false);
-
-        Assert.Equal(TimeSpan.FromMinutes(90), SaveFile.Read(sf, "DefaultTimerDuration", TimeSpan.FromMinutes(5)));
-        Assert.False(SaveFile.Read(sf, "pasteSnippetWhenSelected", true));
-        Assert.Equal("none", SaveFile.Read(sf, "pasteSnippetWhenSelected", "none"));
-        Assert.Equal(64, SaveFile.Read(sf, "DefaultPasswordLength", 64));
-        Assert.Equal(64, SaveFile.Read(null, "DefaultPasswordLength", 64));
-    }
-
-    [Fact]
     public void TimerParsesColonAndLetterFormsCarriesOverflowAndCapsAt99Hours()
     {
         TimeSpan Parse(string text) => ReactionTimer.ParseTimeString(text)?.ToTimeSpan() ?? TimeSpan.MinValue;

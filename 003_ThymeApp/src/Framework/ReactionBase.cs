@@ -206,7 +206,7 @@ namespace ThymeApp
 
             foreach (RTrigger trigger in GetActiveTriggers(triggers, inputString, priority).Where(t => t.isAsync))
             {
-                StartReplyAsync(inputString, trigger);
+                StartReplyAsync(inputString, trigger, replies.MaxCount);
             }
         }
 
@@ -266,13 +266,16 @@ namespace ThymeApp
             return active;
         }
 
-        private void StartReplyAsync(string inputString, RTrigger trigger)
+        /// <summary>
+        /// The async replies get the room this reaction was given at query time, not the whole list.
+        /// </summary>
+        private void StartReplyAsync(string inputString, RTrigger trigger, int room)
         {
             ulong timestamp = Thyme.Instance.QueriesTimestamp;
             Task task = null;
             task = new Task(() =>
             {
-                SmartList<RReply> asyncReplies = new SmartList<RReply>(Thyme.Prefs.DisplayedItems);
+                SmartList<RReply> asyncReplies = new SmartList<RReply>(room);
                 try
                 {
                     ReplyAsync(inputString, ref asyncReplies, trigger);

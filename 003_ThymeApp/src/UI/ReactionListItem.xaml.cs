@@ -7,7 +7,7 @@ namespace ThymeApp.UI
 {
 	/// <summary>
 	/// One result row of ThymeUI. Hovering focuses the row, a click selects its reply and
-	/// dragging it past the system drag distance requests a drag.
+	/// dragging it past the system drag distance requests a drag; its menu requests a copy.
 	/// </summary>
 	public partial class ReactionListItem : UserControl
 	{
@@ -170,6 +170,20 @@ namespace ThymeApp.UI
 				pressPosition = null;
 				ItemRequestedAction?.Invoke(this, RAction.Select);
 			}
+		}
+
+		/// <summary>
+		/// The row's menu only opens for a reply that can be copied.
+		/// </summary>
+		private void OnContextMenuOpening(object sender, ContextMenuEventArgs e)
+		{
+			if (!IsActive || CurrentReply == null || !CurrentReply.IsValidAction(RAction.Copy))
+				e.Handled = true;
+		}
+
+		private void OnCopyClicked(object sender, RoutedEventArgs e)
+		{
+			ItemRequestedAction?.Invoke(this, RAction.Copy);
 		}
 	}
 }
