@@ -50,8 +50,8 @@ namespace ThymeApp
             new ExpBinaryFunction("dot", 3, true, (a, b) => {return a * b; }),
             new ExpBinaryFunction("/", 3, true, (a, b) => {return a / b; }),
             new ExpBinaryFunction("dividedby", 3, true, (a, b) => {return a / b; }),
-            new ExpBinaryFunction("%", 1, false, (a, b) => {return a % b; }),
-            new ExpBinaryFunction("mod", 1, false, (a, b) => {return a % b; }),
+            new ExpBinaryFunction("%", 3, true, (a, b) => {return a % b; }),
+            new ExpBinaryFunction("mod", 3, true, (a, b) => {return a % b; }),
 
             new ExpBinaryFunction("^", 4, false, (a, b) => {return Math.Pow(a, b); }),
 

@@ -15,6 +15,7 @@ public class ReactionTests
         Assert.Equal("4", ReactionCalculator.Calculate(dot, "sqrt(16)", null));
         Assert.Equal("3628800", ReactionCalculator.Calculate(dot, "10!", null));
         Assert.Equal("2", ReactionCalculator.Calculate(dot, "5 mod 3", null));
+        Assert.Equal("2", ReactionCalculator.Calculate(dot, "7 mod 3 + 1", null));
         Assert.Null(ReactionCalculator.Calculate(dot, "42", null));
         Assert.Null(ReactionCalculator.Calculate(dot, "2+*", null));
         Assert.Null(ReactionCalculator.Calculate(dot, "firefox", null));
