@@ -219,6 +219,8 @@ namespace ThymeApp
                 next.FileOnly != previous.FileOnly ||
                 next.WholeWords != previous.WholeWords ||
                 !string.Equals(next.ExtensionFilter, previous.ExtensionFilter, StringComparison.Ordinal) ||
+                !string.Equals(next.PathFilter, previous.PathFilter, StringComparison.Ordinal) ||
+                !string.Equals(next.NameFilter, previous.NameFilter, StringComparison.Ordinal) ||
                 next.SourceFilter != previous.SourceFilter)
             {
                 return false;
