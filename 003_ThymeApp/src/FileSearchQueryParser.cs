@@ -182,7 +182,8 @@ namespace ThymeApp
             int colon = token.IndexOf(':');
             // A colon at index 0 is not a field separator, so ":abc" stays as text. Only the first
             // colon splits, so "path:C:\x" has the field "path" and the value "C:\x".
-            if (colon > 0)
+            // A drive letter followed by a separator, as in "C:\x", is a path, not a field.
+            if (colon > 0 && !(colon == 1 && char.IsLetter(token[0]) && token.Length > 2 && (token[2] == '\\' || token[2] == '/')))
             {
                 field = token.Substring(0, colon).ToLowerInvariant();
                 raw = token.Substring(colon + 1);

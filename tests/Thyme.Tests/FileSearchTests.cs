@@ -111,6 +111,8 @@ public class FileSearchTests : IDisposable
         var ext = parser.Parse("ext:.PDF", false);
         Assert.Equal(("pdf", FileSearchIntent.ExtensionOnly, 0), (ext.ExtensionFilter, ext.Intent, ext.Terms.Count));
         Assert.Equal(FileSearchSource.DriveLocalMirror, parser.Parse("source:drive", false).SourceFilter);
+        var drivePath = parser.Parse(@"C:\Users\docs", false);
+        Assert.Equal((@"c:\users\docs", FileSearchTermKind.Text, FileSearchIntent.PathFragment), (drivePath.Terms.Single().NormalizedValue, drivePath.Terms.Single().Kind, drivePath.Intent));
         var mixed = parser.Parse("name:rep -tmp \"annual report\" a OR b /^x$/", false);
         Assert.Equal("rep", mixed.NameFilter);
         Assert.Equal(new[] { FileSearchTermKind.Field, FileSearchTermKind.Text, FileSearchTermKind.Phrase, FileSearchTermKind.Text, FileSearchTermKind.Text, FileSearchTermKind.Regex }, mixed.Terms.Select(t => t.Kind));
