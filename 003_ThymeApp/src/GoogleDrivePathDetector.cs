@@ -51,7 +51,7 @@ namespace ThymeApp
                 // Check if this is using a drive letter mapped to Google Drive
                 DriveInfo[] allDrives = DriveInfo.GetDrives();
                 // The drive's root letter is a prefix of every path on that drive, so a volume
-                // label containing "Google" or "Drive" marks the whole volume.
+                // label containing both "Google" and "Drive" marks the whole volume.
                 foreach (DriveInfo drive in allDrives)
                 {
                     // drive.Name is a root such as "C:\". Relative paths never match here.
@@ -62,7 +62,7 @@ namespace ThymeApp
                         {
                             // Look for signs this is a Google Drive mapped drive
                             if (drive.VolumeLabel != null && 
-                                (drive.VolumeLabel.Contains("Google") || 
+                                (drive.VolumeLabel.Contains("Google") && 
                                  drive.VolumeLabel.Contains("Drive")))
                             {
                                 Log.Info($"Detected Google Drive mapped drive: {drive.Name} with label {drive.VolumeLabel}");
@@ -95,9 +95,12 @@ namespace ThymeApp
             // For efficiency, do a simple prefix check first before more complex normalization
             foreach (var gdPath in googleDrivePaths)
             {
-                // A raw prefix check with no separator boundary, so a base path "D:\Drive" also
-                // matches "D:\Drive2\x".
-                if (path.StartsWith(gdPath, StringComparison.OrdinalIgnoreCase))
+                // A prefix check with a separator boundary, so a base path "D:\Drive" does not
+                // match "D:\Drive2\x".
+                if (path.StartsWith(gdPath, StringComparison.OrdinalIgnoreCase) &&
+                    (path.Length == gdPath.Length ||
+                     gdPath.EndsWith("\\") || gdPath.EndsWith("/") ||
+                     path[gdPath.Length] == '\\' || path[gdPath.Length] == '/'))
                 {
                     // For paths that exactly match the user profile, do an additional check
                     // to make sure it's actually a Google Drive sync path
