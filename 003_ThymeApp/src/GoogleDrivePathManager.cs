@@ -90,7 +90,10 @@ namespace ThymeApp
             
             foreach (var googlePath in googleDrivePaths)
             {
-                if (path.StartsWith(googlePath, StringComparison.OrdinalIgnoreCase))
+                if (path.StartsWith(googlePath, StringComparison.OrdinalIgnoreCase) &&
+                    (path.Length == googlePath.Length ||
+                     googlePath.EndsWith("\\") || googlePath.EndsWith("/") ||
+                     path[googlePath.Length] == '\\' || path[googlePath.Length] == '/'))
                 {
                     Log.Info($"[GoogleDrive] IsGoogleDrivePath: Match found with detected path: {googlePath}");
                     return true;
@@ -185,7 +188,10 @@ namespace ThymeApp
             
             foreach (var googlePath in sortedPaths)
             {
-                if (absolutePath.StartsWith(googlePath, StringComparison.OrdinalIgnoreCase))
+                if (absolutePath.StartsWith(googlePath, StringComparison.OrdinalIgnoreCase) &&
+                    (absolutePath.Length == googlePath.Length ||
+                     googlePath.EndsWith("\\") || googlePath.EndsWith("/") ||
+                     absolutePath[googlePath.Length] == '\\' || absolutePath[googlePath.Length] == '/'))
                 {
                     // A root ending in a separator, such as "G:\", leaves no leading separator. A
                     // root without one, such as "G:\My Drive", leaves "\a\b.txt", and the next
@@ -342,7 +348,7 @@ namespace ThymeApp
                 return false;
 
             // Common Google Drive volume label patterns
-            if (volumeLabel.IndexOf("Google", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            if (volumeLabel.IndexOf("Google", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 volumeLabel.IndexOf("Drive", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;

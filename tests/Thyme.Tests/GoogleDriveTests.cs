@@ -39,6 +39,9 @@ public class GoogleDriveTests
             Assert.Equal("docs/plan.txt", GoogleDrivePathManager.GetRelativeGoogleDrivePath(inside));
             Assert.Equal("", GoogleDrivePathManager.GetRelativeGoogleDrivePath(rootB));
             Assert.Null(GoogleDrivePathManager.GetRelativeGoogleDrivePath(Path.Combine(outside, "plan.txt")));
+            string sibling = Path.Combine(rootA + "-old", "plan.txt");
+            Assert.False(GoogleDrivePathManager.IsGoogleDrivePath(sibling));
+            Assert.Null(GoogleDrivePathManager.GetRelativeGoogleDrivePath(sibling));
         }
         finally
         {
