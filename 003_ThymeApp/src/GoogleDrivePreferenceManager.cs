@@ -273,12 +273,8 @@ namespace ThymeApp {
 				// only the latest hasAccount and account name are written when the timer fires;
 				// three quick calls produce one save, not three.
 				_pendingSaves.AddOrUpdate(preferencesKey, pendingSave, (key, existing) => {
-					// Update existing pending save with latest values
-					existing.HasAccountUpdate = true;
-					existing.HasGoogleDriveAccount = hasAccount;
-					existing.GoogleDriveAccountName = accountName ?? "";
-					existing.RequestedAt = DateTime.Now; // Update timestamp
-					return existing;
+					// Replace existing pending save with a new entry holding the latest values
+					return pendingSave;
 				});
 				
 				GoogleDriveConfig.LogDebug($"ScheduleAccountPreferenceSave: Scheduled save for HasAccount={hasAccount}, AccountName='{accountName}'");
@@ -426,7 +422,7 @@ namespace ThymeApp {
 				GoogleDriveConfig.LogDebug($"ProcessBatchedSaves: Processing {_pendingSaves.Count} pending saves");
 				
 				// Process all pending saves
-				var savesToProcess = new System.Collections.Generic.List<string>();
+				var savesToProcess = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, PendingSave>>();
 				// ConcurrentDictionary enumeration does not throw if entries are added or changed
 				// meanwhile; the values read here are whatever the entry holds at that moment.
 				foreach (var kvp in _pendingSaves) {
@@ -441,7 +437,7 @@ namespace ThymeApp {
 							                                 pendingSave.GoogleDriveAccountName);
 						}
 						
-						savesToProcess.Add(kvp.Key);
+						savesToProcess.Add(kvp);
 						processedCount++;
 						
 						GoogleDriveConfig.LogDebug($"ProcessBatchedSaves: Processed save for {kvp.Key}");
@@ -449,13 +445,14 @@ namespace ThymeApp {
 					catch (Exception ex) {
 						Log.Exception(ex, $"[GoogleDrive] Error processing batched save for {kvp.Key}");
 						// Remove problematic save to prevent repeated failures
-						savesToProcess.Add(kvp.Key);
+						savesToProcess.Add(kvp);
 					}
 				}
 				
 				// Clear all processed saves
-				foreach (string key in savesToProcess) {
-					_pendingSaves.TryRemove(key, out _);
+				foreach (var processed in savesToProcess) {
+					// Removes the entry only if it was not replaced by a newer request meanwhile
+					((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<string, PendingSave>>)_pendingSaves).Remove(processed);
 				}
 				
 				// _batchedSaves counts entries actually written, while _totalSaves counts every
