@@ -182,6 +182,9 @@ namespace ThymeApp
 
 			Key key = GetActualKey(args);
 
+			// Alt presses are already forwarded from the preview stage.
+			if (sender != this && (key == Key.LeftAlt || key == Key.RightAlt)) return;
+
 			if (State == InputState.Active)
 			{
 				KeyDown?.Invoke(new ThymeKeyArgs(args));
