@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.IO;
@@ -20,7 +21,7 @@ namespace ThymeApp
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Thyme", "FileSearchService");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Thyme", "FileSearchService");
             }
         }
 
@@ -171,7 +172,17 @@ namespace ThymeApp
                 WindowStyle = ProcessWindowStyle.Normal
             };
 
-            using (Process process = Process.Start(startInfo))
+            Process process;
+            try
+            {
+                process = Process.Start(startInfo);
+            }
+            catch (Win32Exception)
+            {
+                return -1;
+            }
+
+            using (process)
             {
                 if (process == null)
                 {
