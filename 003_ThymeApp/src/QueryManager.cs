@@ -19,7 +19,7 @@ namespace ThymeApp
 		private DispatcherTimer lockTimer;
 		const int timerInterval = 5;
 		double remainingTime = 0;
-		private int queriesHistoryCurrentPosition;
+		private int queriesHistoryCurrentPosition = -1;
 		public bool requestSaveHistory;
 
 		public QueryManager()
