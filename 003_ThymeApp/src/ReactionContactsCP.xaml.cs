@@ -55,12 +55,11 @@ namespace ThymeApp
         // remove all the accounts
         public void OnReset()
         {
-            // The loop ends only once the success callback shrinks Accounts. If the revoke
-            // callbacks run asynchronously or a revoke fails, Accounts[0] stays and gets requested
-            // again.
-            while(reaction.Accounts.Count > 0)
+            // The loop walks a copy of Accounts, so each account is requested once even if the
+            // revoke callbacks run asynchronously or a revoke fails.
+            foreach (string account in reaction.Accounts.ToList())
             {
-                this.RequestRemoveAccount(reaction.Accounts[0]);
+                this.RequestRemoveAccount(account);
             }
             // Stored Google data is cleaned after every account has been requested for revocation.
             GoogleUtils.CleanGoogleFolder();
