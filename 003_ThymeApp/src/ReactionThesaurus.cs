@@ -31,7 +31,7 @@ namespace ThymeApp
                 Newtonsoft.Json.Linq.JArray test;
                 try
                 {
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(@"http://en.wikipedia.org/w/api.php?action=opensearch&search=" + Uri.EscapeDataString(userText) + "&format=json");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(@"https://en.wikipedia.org/w/api.php?action=opensearch&search=" + Uri.EscapeDataString(userText) + "&format=json");
                     using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                     {
                         using (var sr = new StreamReader(resp.GetResponseStream()))
