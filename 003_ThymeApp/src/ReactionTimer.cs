@@ -196,9 +196,9 @@ namespace ThymeApp {
 
             // Try parsing raw integer as minutes
             if (int.TryParse(input, out int minutes)) {
-              // A plain integer means minutes, split into hours; e.g. 90 gives 1h30m. This path
-              // has no 99h cap and accepts negatives.
-              timerData.Duration = new TimerDuration(minutes / 60, minutes % 60, 0);
+              // A plain integer means minutes, split into hours; e.g. 90 gives 1h30m. It shares
+              // the 99h59m59s cap of the other formats, and negatives are rejected.
+              timerData.Duration = minutes >= 0 ? ParseTimeString(minutes + "m") : null;
             } else {
               timerData.Duration = ParseTimeString(input);
             }
