@@ -160,13 +160,13 @@ namespace ThymeApp {
 
                 // If the explicit formats fail, fallbacks:
                 // - Fallback to TimeSpan.Parse's default handling
-                if (TimeSpan.TryParse(input, out result)) {
+                if (input.Contains(":") && TimeSpan.TryParse(input, out result)) {
                     Console.WriteLine($"ConvertBack: Parsed with TimeSpan.Parse -> {result}");
                     return result;
                 }
                 
                 // - Fallback to raw numeric time
-                if (double.TryParse(input, out double numericValue)) {
+                if (double.TryParse(input, out double numericValue) && numericValue >= 0) {
                     // Input of 60 or less is read as minutes and above 60 as seconds, so "5" gives
                     // 00:05:00, "60" gives 01:00:00 and "90" gives 00:01:30.
                     if (numericValue <= 60) {
