@@ -98,7 +98,7 @@ namespace ThymeApp
 
 				// Captured before the parent changes, because GlobalDataLocation is computed from
 				// it.
-				string oldPath = GlobalDataLocation;
+				string oldPath = moveContent ? GlobalDataLocation : null;
 				GlobalDataParentLocation = newLocation;
 
 				if (moveContent)
