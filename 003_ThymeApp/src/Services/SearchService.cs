@@ -120,7 +120,9 @@ namespace ThymeApp.Services
             string normalizedQuery = GetNormalizedQuery(query);
 
             // Try to get cached results first
-            var cachedResults = TryGetCachedResults(normalizedQuery, maxResults);
+            // Results are truncated to maxResults, so the cache is keyed by both query and limit.
+            string cacheKey = normalizedQuery + "|" + maxResults;
+            var cachedResults = TryGetCachedResults(cacheKey, maxResults);
             if (cachedResults != null)
             {
                 return cachedResults;
@@ -132,7 +134,7 @@ namespace ThymeApp.Services
                 var results = PerformSearchOperation(normalizedQuery, maxResults);
 
                 // Cache the results
-                CacheSearchResults(normalizedQuery, results);
+                CacheSearchResults(cacheKey, results);
 
                 return results;
             }
