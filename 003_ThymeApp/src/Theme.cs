@@ -143,7 +143,7 @@ namespace ThymeApp
         public static ThemeColor operator +(ThemeColor color, int addValue)
         {
             // The copy keeps alpha from the original. Only r, g and b are recomputed.
-            ThemeColor newColor = color;
+            ThemeColor newColor = new ThemeColor(color);
             newColor.r = Utils.FloatToByte(color.r + addValue);
             newColor.g = Utils.FloatToByte(color.g + addValue);
             newColor.b = Utils.FloatToByte(color.b + addValue);
@@ -157,7 +157,7 @@ namespace ThymeApp
 
         public static ThemeColor operator *(ThemeColor color, float multValue)
         {
-            ThemeColor newColor = color;
+            ThemeColor newColor = new ThemeColor(color);
             newColor.r = Utils.FloatToByte(color.r * multValue);
             newColor.g = Utils.FloatToByte(color.g * multValue);
             newColor.b = Utils.FloatToByte(color.b * multValue);
