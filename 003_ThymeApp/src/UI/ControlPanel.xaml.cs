@@ -222,10 +222,13 @@ namespace ThymeApp.UI
             {
                 if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    // Yes moves the existing data; No and Cancel both still switch to the new
-                    // folder but leave the old data in place.
+                    // Yes moves the existing data; No still switches to the new folder but
+                    // leaves the old data in place; Cancel keeps the current location.
                     MessageDialogResult res = MessageDialog.Show("Do you want to move current preferences to this location?", "Move preferences",
                        MessageDialogButtons.YesNoCancel, MessageDialogImage.Information);
+
+                    if (res == MessageDialogResult.Cancel)
+                        return;
 
                     // Do long operation on a different thread
                     CPGenericWaitingWindow window = new CPGenericWaitingWindow(() =>
