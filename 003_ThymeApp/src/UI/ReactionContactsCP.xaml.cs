@@ -42,11 +42,10 @@ namespace ThymeApp
 
         public void OnReset()
         {
-            // Loops until the list is empty and always passes the first entry; it ends only if
-            // each request removes that entry before returning.
-            while (reaction.Accounts.Count > 0)
+            // Requests removal of each linked account once, iterating over a snapshot of the list.
+            foreach (var account in reaction.Accounts.ToList())
             {
-                reaction.RequestRemoveAccount(reaction.Accounts[0],
+                reaction.RequestRemoveAccount(account,
                     OnRequestRemoveAccountSuccessful,
                     OnRequestRemoveAccountFailed);
             }
