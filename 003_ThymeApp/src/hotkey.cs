@@ -27,7 +27,7 @@ namespace ThymeApp
 
         public ThymeHotkey(string textToInsert)
         {
-            actionToExecute = new ThymeAutoAction("emptyHotkeyAction", AutoActionType.TextBased);
+            actionToExecute = new ThymeAutoAction(textToInsert, AutoActionType.TextBased);
             combination = new KeysCombination();
         }
 
@@ -78,7 +78,7 @@ namespace ThymeApp
         public ThymeAutoAction(string text, AutoActionType type = AutoActionType.TextBased)
         {
             this.actionText = text;
-            this.actionType = AutoActionType.TextBased;
+            this.actionType = type;
         }
 
         public ThymeAutoAction(ThymeAutoAction other)
