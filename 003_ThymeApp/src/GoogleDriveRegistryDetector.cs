@@ -109,11 +109,10 @@ namespace ThymeApp
                                     try
                                     {
                                         var driveInfo = new DriveInfo(driveLetter);
-                                        // The label test is case-sensitive and matches any label
-                                        // containing "Drive", so a volume labelled, for example,
-                                        // "Backup Drive" on G: to K: is also accepted.
+                                        // The label test is case-sensitive and needs both "Google"
+                                        // and "Drive".
                                         if (driveInfo.IsReady && driveInfo.VolumeLabel != null &&
-                                            (driveInfo.VolumeLabel.Contains("Google") || driveInfo.VolumeLabel.Contains("Drive")))
+                                            (driveInfo.VolumeLabel.Contains("Google") && driveInfo.VolumeLabel.Contains("Drive")))
                                         {
                                             paths.Add(driveLetter + "\\");
                                             Log.Info($"Found File Stream drive: {driveLetter}\\ (Label: {driveInfo.VolumeLabel})");
@@ -320,7 +319,7 @@ namespace ThymeApp
                             // Case-sensitive label match, the same rule as the File Stream probe,
                             // so lowercase labels are missed.
                             if (drive.VolumeLabel != null && (
-                                drive.VolumeLabel.Contains("Google") ||
+                                drive.VolumeLabel.Contains("Google") &&
                                 drive.VolumeLabel.Contains("Drive")))
                             {
                                 paths.Add(drive.RootDirectory.FullName);
