@@ -84,7 +84,7 @@ namespace ThymeApp
 			{
 				Thyme.UI.LoadInterface(!startMinimized);
 
-				WindowInteropHelper interopHelper = new WindowInteropHelper((Window)Thyme.UI);
+				WindowInteropHelper interopHelper = new WindowInteropHelper(Thyme.UI);
 				// The hook needs the window handle, so it can only be added after LoadInterface
 				// has created the window.
 				HwndSource.FromHwnd(interopHelper.Handle).AddHook(WndProc);

@@ -471,7 +471,7 @@ namespace ThymeApp
             {
                 if (symbolString == symbol.SymbolString && symbol.GetType().IsAssignableFrom(typeof(T)))
                 {
-                    return (T)(symbol as ExpSymbol);
+                    return (T)symbol;
                 }
             }
             return null;

@@ -1723,7 +1723,7 @@ namespace ThymeApp
             int pending = _pendingSaves.Count;
             // Efficiency is batched saves as a percentage of total requests. For example, 3
             // batched of 4 requested gives 75.0, and zero requests gives 0.0.
-            double efficiency = total > 0 ? ((double)batched / (double)total) * 100.0 : 0.0;
+            double efficiency = total > 0 ? ((double)batched / total) * 100.0 : 0.0;
             
             return (total, batched, pending, efficiency);
         }

@@ -16,12 +16,12 @@ namespace ThymeApp
         /// 10080.
         /// </summary>
         WPFUtils.ComboboxItem[] itemLifespans = {
-            new WPFUtils.ComboboxItem("Keep forever", (int) 0),
-            new WPFUtils.ComboboxItem("After 5 minutes", (int) 5),
-            new WPFUtils.ComboboxItem("After 30 minutes", (int) 30),
-            new WPFUtils.ComboboxItem("After 1 hour", (int) 60),
-            new WPFUtils.ComboboxItem("After 1 day", (int) 24 * 60),
-            new WPFUtils.ComboboxItem("After 1 week", (int) 7 * 24 * 60)
+            new WPFUtils.ComboboxItem("Keep forever", 0),
+            new WPFUtils.ComboboxItem("After 5 minutes", 5),
+            new WPFUtils.ComboboxItem("After 30 minutes", 30),
+            new WPFUtils.ComboboxItem("After 1 hour", 60),
+            new WPFUtils.ComboboxItem("After 1 day", 24 * 60),
+            new WPFUtils.ComboboxItem("After 1 week", 7 * 24 * 60)
         };
 
         /// <summary>
@@ -29,14 +29,14 @@ namespace ThymeApp
         /// 10,000,000, still fits in an int.
         /// </summary>
         WPFUtils.ComboboxItem[] itemClipboardSize = {
-            new WPFUtils.ComboboxItem("128", (int)128),
-            new WPFUtils.ComboboxItem("256", (int)256),
-            new WPFUtils.ComboboxItem("1k", (int)1000),
-            new WPFUtils.ComboboxItem("10k", (int)10 * 1000),
-            new WPFUtils.ComboboxItem("100k", (int)100 * 1000),
-            new WPFUtils.ComboboxItem("500k", (int)500 * 1000),
-            new WPFUtils.ComboboxItem("1 mln", (int)1 * 1000 * 1000),
-            new WPFUtils.ComboboxItem("10 mln", (int)10 * 1000 * 1000)
+            new WPFUtils.ComboboxItem("128", 128),
+            new WPFUtils.ComboboxItem("256", 256),
+            new WPFUtils.ComboboxItem("1k", 1000),
+            new WPFUtils.ComboboxItem("10k", 10 * 1000),
+            new WPFUtils.ComboboxItem("100k", 100 * 1000),
+            new WPFUtils.ComboboxItem("500k", 500 * 1000),
+            new WPFUtils.ComboboxItem("1 mln", 1 * 1000 * 1000),
+            new WPFUtils.ComboboxItem("10 mln", 10 * 1000 * 1000)
         };
 
         public ReactionClipboardCP(ReactionClipboard reaction)

@@ -180,7 +180,7 @@ namespace ThymeApp {
             var defaultTimeSpan = ((ReactionTimerPrefs)Prefs).DefaultTimerDuration;
             // Reads this reaction's ReactionTimerPrefs, which its control panel edits. Days in the
             // TimeSpan are dropped.
-            timerData.Duration = new TimerDuration((int)defaultTimeSpan.Hours, (int)defaultTimeSpan.Minutes, (int)defaultTimeSpan.Seconds);
+            timerData.Duration = new TimerDuration(defaultTimeSpan.Hours, defaultTimeSpan.Minutes, defaultTimeSpan.Seconds);
             timerData.TimerLabel = "Select to start the timer!";
             var reply = new RReply($"Set a new timer: {FormatTimeSpan(timerData.Duration)}", timerData.TimerLabel, ReactionIcon, RPriority.Normal, timerData.Duration, this, RAction.Select);
             targetList.Add(reply);

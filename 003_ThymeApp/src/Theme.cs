@@ -119,9 +119,9 @@ namespace ThymeApp
             // A negative factor scales each channel toward 0, and a positive one moves it toward
             // 255. With r=100, -0.1 gives 90 and 0.1 gives 115.5 before byte conversion. Alpha is
             // carried over unchanged.
-            float red = (float)color.r;
-            float green = (float)color.g;
-            float blue = (float)color.b;
+            float red = color.r;
+            float green = color.g;
+            float blue = color.b;
 
             if (correctionFactor < 0.0f)
             {
