@@ -156,11 +156,11 @@ namespace ThymeApp.Services
         /// <summary>
         /// Try to get cached search results
         /// </summary>
-        private List<SearchResultItem> TryGetCachedResults(string normalizedQuery, int maxResults)
+        private List<SearchResultItem> TryGetCachedResults(string cacheKey, int maxResults)
         {
             lock (_cachelock)
             {
-                if (_searchResultCache.TryGetValue(normalizedQuery, out var cachedResults))
+                if (_searchResultCache.TryGetValue(cacheKey, out var cachedResults))
                 {
                     // Returns a new list, so callers cannot modify the cached one.
                     return cachedResults.Take(maxResults).ToList();
@@ -517,7 +517,7 @@ namespace ThymeApp.Services
         /// <summary>
         /// Cache search results
         /// </summary>
-        private void CacheSearchResults(string normalizedQuery, List<SearchResultItem> results)
+        private void CacheSearchResults(string cacheKey, List<SearchResultItem> results)
         {
             lock (_cachelock)
             {
@@ -529,7 +529,7 @@ namespace ThymeApp.Services
                 }
                 // Stored as a copy, so changes to the list returned to the caller do not alter the
                 // cache. The items themselves are shared.
-                _searchResultCache[normalizedQuery] = new List<SearchResultItem>(results);
+                _searchResultCache[cacheKey] = new List<SearchResultItem>(results);
             }
         }
 
