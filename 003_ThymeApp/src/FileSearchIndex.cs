@@ -235,12 +235,10 @@ namespace ThymeApp
         {
             lock (sync)
             {
-                RemoveScopeRecords(source, scopeId);
-                // Must run after RemoveScopeRecords' sibling logic but before records change
-                // again, because it finds live deletes by looking them up in records. In this
-                // order it runs after the durable removal, so live deletes whose durable record is
-                // already gone are not matched.
+                // Must run before RemoveScopeRecords, because it finds live deletes by looking
+                // them up in records, which still hold the scope's durable records here.
                 RemoveLiveScopeRecords(source, scopeId);
+                RemoveScopeRecords(source, scopeId);
 
                 if (batch != null)
                 {

@@ -99,6 +99,13 @@ public class FileSearchTests : IDisposable
         File.Delete(created);
         helper.DeltaCallback(new JournalDeltaDto { Kind = JournalDeltaKind.Delete, RecordId = FileSearchUtilities.CreateStableLocalId(created) });
         Assert.True(SpinWait.SpinUntil(() => Names(service, "budget").Length == 0, TimeSpan.FromSeconds(10)));
+
+        // A rebuild of the scope that holds the live-deleted Id again brings it back.
+        var index = new FileSearchIndex();
+        index.ReplaceScope(record.Source, drive.Name, new[] { record });
+        index.ApplyChanges(new[] { record.Id }, null);
+        index.ReplaceScope(record.Source, drive.Name, new[] { record });
+        Assert.Same(record, index.ResolveLiveRecord(record));
     }
 
     [Fact]
