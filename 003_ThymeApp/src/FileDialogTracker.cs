@@ -19,10 +19,8 @@ namespace ThymeApp
         private const uint WM_COMMAND = 0x0111;
         private const uint WM_KEYDOWN = 0x0100;
         private const uint WM_KEYUP = 0x0101;
-        private const uint WM_CHAR = 0x0102;
         private const int VK_RETURN = 0x0D;
         private const int IDOK = 1;
-        private const uint BM_CLICK = 0x00F5;
 
         // Standard control IDs used by comdlg32.dll's open/save dialogs.
         private const int CMB13_FILENAME_ID = 0x047C; // 1148: combo-box hosting the file-name edit
@@ -502,18 +500,12 @@ namespace ThymeApp
                 SendMessage(comboBoxEx, WM_SETTEXT, IntPtr.Zero, folder);
             }
 
-            PostMessage(editControl, WM_KEYDOWN, new IntPtr(VK_RETURN), IntPtr.Zero);
-            // Both the key messages and WM_CHAR are posted because controls differ in which one
-            // triggers accept.
-            PostMessage(editControl, WM_CHAR, new IntPtr(VK_RETURN), IntPtr.Zero);
-            PostMessage(editControl, WM_KEYUP, new IntPtr(VK_RETURN), IntPtr.Zero);
-
+            // Accept is fired once, by the OK command: a second accept would act on the dialog
+            // after it has navigated and could confirm it.
             IntPtr okButton = GetDlgItem(dialogHandle, IDOK);
             if (okButton != IntPtr.Zero)
             {
-                // The OK command is sent and a click is also posted; a dialog may act on either.
                 SendMessage(dialogHandle, WM_COMMAND, new IntPtr(IDOK), okButton);
-                PostMessage(okButton, BM_CLICK, IntPtr.Zero, IntPtr.Zero);
             }
             else
             {
